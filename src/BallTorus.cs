@@ -2,7 +2,7 @@ namespace RollinCoaster {
     using Microsoft.DirectX;
     using Microsoft.DirectX.Direct3D;
     using System;
-    using Coaster;
+    using static Coaster;
 
     public class BallTorus : GenericSceneObject {
         private Vector3 oldZ;

@@ -10,12 +10,9 @@ namespace RollinCoaster {
 
     public class Counter {
 
-        [System.Runtime.InteropServices.DllImport("kernel32")]
-        [System.Security.SuppressUnmanagedCodeSecurity()]
-        public static extern bool QueryPerformanceFrequency(ref long PerformanceFrequency);
-        [System.Runtime.InteropServices.DllImport("kernel32")]
-        [System.Security.SuppressUnmanagedCodeSecurity()]
-        public static extern bool QueryPerformanceCounter(ref long PerformanceCount);
+        // kernel32's performance counter is read through Stopwatch, which works under Mono too.
+        public static bool QueryPerformanceFrequency(ref long PerformanceFrequency) { PerformanceFrequency = System.Diagnostics.Stopwatch.Frequency; return true; }
+        public static bool QueryPerformanceCounter(ref long PerformanceCount) { PerformanceCount = System.Diagnostics.Stopwatch.GetTimestamp(); return true; }
 
         /// <summary>
         /// Color of the time.

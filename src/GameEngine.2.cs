@@ -599,10 +599,10 @@ namespace RollinCoaster
                 }
                 else
                 {
-                    int volume = -500 - (int)FMath.Pow(10, (100 - GameSetup.volumeMusic * musicFadeAwayCounter) / 25);  // volume     set between 0= no loudness loss and -10000 = max loss
-                    if (volume < -10000)
-                        volume = -10000;
-                    ourAudio.Volume = volume;
+                    int fadeVolume = -500 - (int)FMath.Pow(10, (100 - GameSetup.volumeMusic * musicFadeAwayCounter) / 25);  // volume     set between 0= no loudness loss and -10000 = max loss
+                    if (fadeVolume < -10000)
+                        fadeVolume = -10000;
+                    ourAudio.Volume = fadeVolume;
                     return;
                 }
             }

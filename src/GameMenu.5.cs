@@ -6,7 +6,7 @@ using Microsoft.DirectX.DirectInput;
 
 namespace RollinCoaster
 {
-    public static class GameMenu
+    public static partial class GameMenu
     {
         /// <summary>
         /// Returns the display label for one control binding slot.

@@ -13,7 +13,7 @@ namespace RollinCoaster {
             Setup, Main, InGame, ControllerSetup, AudioSetup, VideoSetup,
             MadeChanges, GameSetup, PlayerSelect, AfterLevelInGame,
             CourseSelect, EventSelect, Alignment, Purchase, End,
-            FullVersionAd, SuperAbilityChoice, SuperAbilityView, SelectMenuAfterPurchases, Help
+            FullVersionAd, SuperAbilityChoice, SuperAbilityView, SelectMenuAfterPurchases, Help, Top
         }
 
         public static bool isCreateImageAtSide = true;

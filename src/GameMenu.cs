@@ -17,37 +17,6 @@ namespace RollinCoaster
 
         public static ElementalBalance elementalBalance = null;
 
-        public enum MenuType
-        {
-            Top = 0,
-            Options = 8,
-            OptionsController = 1,
-            OptionsKeyboard = 2,
-            OptionsMouse = 3,
-            OptionsJoystick = 4,
-            OptionsVideo = 5,
-            OptionsAudio = 6,
-            OptionsGame = 7,
-            Options2 = 13,
-            CourseSelect = 9,
-            EventSelect = 14,
-            EnterName = 10,
-            TrackSelect = 11,
-            Score = 12,
-            InGamePause = 20,
-            TrainingMenu = 21,
-            HelpMenu = 25,
-            PhysicsMenu = 30,
-            PhysicsMenu2 = 35,
-            GraphicMenu = 40,
-            GraphicMenu2 = 50,
-            ExitGame2 = 61,
-            ExitGame = 60,
-            ExitGameNow = 62,
-            ControllerResetPlayerFile = 19,
-            ControllerResetPlayerFile2 = 18,
-            SaveReplay= 90,
-        }
 
         public static TextObject textEntryBoard = null;
         public static TextObject[] textOpponents = null;

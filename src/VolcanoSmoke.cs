@@ -2,8 +2,6 @@ using System;
 
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
-using MiscUtil;
-using XnaFan;
 
 namespace RollinCoaster
 {
