@@ -278,6 +278,70 @@ namespace RollinCoaster
       return desc;
     }
 
+    /// <summary>
+    /// Describes what one more level of the upgrade at index element would change (the upgrade
+    /// indices follow the elements: Fire energy, Water speedboost, Earth grip, Wind speed). Returns
+    /// one line per ball element whose bonuses would change, for example "Fire: +20 energy". The
+    /// level part and the alignment-scaled base bonus both count, with the same formulas as
+    /// GetUpdateDesc and UpdateForElement. elementalWeightsAffected gets one line per element whose
+    /// alignment factor would change, with its old and new value.
+    /// </summary>
+    public string[] UpdateDescUpgrading(RollinBall.ElementTypes element, PlayerData player, out string[] elementalWeightsAffected)
+    {
+      string[] statNames = { "energy", "speedboost", "grip", "speed" };
+      // Level multipliers per ball element (Fire, Water, Earth, Wind) and upgrade index, before
+      // the common factor 2.
+      float[,] levelMult = {
+        { 10f, 0.050f, 0.075f, 0.075f },
+        { 5f, 0.100f, 0.075f, 0.075f },
+        { 7.5f, 0.075f, 0.100f, 0.050f },
+        { 7.5f, 0.075f, 0.050f, 0.100f } };
+
+      float[] levelsNow = (float[])player.updateLevel.Clone();
+      float[] levelsUp = (float[])player.updateLevel.Clone();
+      levelsUp[(Int32)element] += 1f;
+
+      string[] desc = new string[0];
+      elementalWeightsAffected = new string[0];
+      bool bAdd;
+      for (int e = 0; e < 4; ++e)
+      {
+        RollinBall.ElementTypes ballElement = (RollinBall.ElementTypes)e;
+        float alignNow = AlignmentFactor(ballElement, levelsNow);
+        float alignUp = AlignmentFactor(ballElement, levelsUp);
+        string line = "";
+        for (int s = 0; s < 4; ++s)
+        {
+          // The element's own stat (same index) has the base bonus: 100 energy or 1 otherwise,
+          // times the alignment factor.
+          float baseScale = (s == e) ? ((s == 0) ? 100f : 1f) : 0f;
+          float diff = baseScale * (alignUp - alignNow) + (levelsUp[s] - levelsNow[s]) * levelMult[e, s] * 2f;
+          // Fractions are shown times 100, as in GetUpdateDesc.
+          if (s > 0) diff *= 100f;
+          if (Math.Abs(diff) < 0.5f) continue;
+          if (line != "") line += ", ";
+          line += (diff > 0f ? "+" : "") + diff.ToString("N0") + " " + statNames[s];
+        }
+        if (line != "")
+          desc = CommonTasks.AddUniqueToArray(desc, ballElement.ToString() + ": " + line, out bAdd);
+        if (Math.Abs(alignUp - alignNow) > 0.001f)
+          elementalWeightsAffected = CommonTasks.AddUniqueToArray(elementalWeightsAffected,
+            ballElement.ToString() + " balance: " + (alignNow * 100).ToString("N0") + "% to " + (alignUp * 100).ToString("N0") + "%", out bAdd);
+      }
+      return desc;
+    }
+
+    private float AlignmentFactor(RollinBall.ElementTypes element, float[] updateLevel)
+    {
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire: return AlignmentFactorFire(updateLevel);
+        case RollinBall.ElementTypes.Water: return AlignmentFactorWater(updateLevel);
+        case RollinBall.ElementTypes.Earth: return AlignmentFactorEarth(updateLevel);
+        default: return AlignmentFactorWind(updateLevel);
+      }
+    }
+
     public float TotalPriceUpdates(float[] updateLevel)
     {
       float price = 0;

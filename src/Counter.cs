@@ -851,7 +851,7 @@ namespace RollinCoaster {
                     // The first mouse button mapped to the action wins. Indexes 0–2 get names;
                     // higher indexes read "button n"; no mapping reads "-".
                     for (int j = 0; j < mouse.buttonActionMap.Length; j++) {
-                        if (mouse.buttonActionMap[j] == helpTextKeys[i]) {
+                        if ((int)mouse.buttonActionMap[j] == (int)helpTextKeys[i]) {
                             isSetMouseText = true;
                             if (j == 0) helpTextStrings[i, 2] = "left button"; //row 2 in help texts for mouse
                             else if (j == 1) helpTextStrings[i, 2] = "right button"; //row 2 in help texts for mouse
@@ -870,7 +870,7 @@ namespace RollinCoaster {
                 } else {
                     bool isSetJoystickText = false;
                     for (int j = 0; j < joystick.buttonActionMap.Length; j++) {
-                        if (joystick.buttonActionMap[j] == helpTextKeys[i]) {
+                        if ((int)joystick.buttonActionMap[j] == (int)helpTextKeys[i] + 1) { // the joystick actions start with None
                             isSetJoystickText = true;
                             helpTextStrings[i, 3] = "button " + j.ToString(); //row 3 in help texts for analog stick
                             break;

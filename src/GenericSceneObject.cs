@@ -363,7 +363,7 @@ namespace RollinCoaster
         /// the Effect for drawing the primitive is assigned, and then call the DrawPrimitives().
         /// </summary>
         /// <param name="device"></param>
-        public void DrawPrimitives(Device device, Counter counter)
+        public void DrawPrimitives(Device device, Counter counter = null)
         {
             // Leaves silently if the effect or vertex buffer is missing or disposed.
             if (effect == null || vertexBuffer == null || effect.Disposed || vertexBuffer.Disposed) return;

@@ -361,7 +361,7 @@ namespace RollinCoaster
 					EffectToCreate.Constant = new ConstantForce();
 					EffectToCreate.Constant.Magnitude = Magnitude;
 					EffectToCreate.SamplePeriod = 0;
-					EffectToCreate.TriggerButton = (int) Button.NoTrigger;
+					EffectToCreate.TriggerButton = (int) Microsoft.DirectX.DirectInput.Button.NoTrigger;
 					EffectToCreate.TriggerRepeatInterval = (int) DI.Infinite;
 					EffectToCreate.Flags = EffectFlags.Spherical | EffectFlags.ObjectOffsets;
 					EffectToCreate.UsesEnvelope = false;

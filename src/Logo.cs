@@ -18,7 +18,7 @@ namespace RollinCoaster
         public string effectAddFilename = null;
 
         public Logo(float offsetX, float offsetY, float scaleX, float scaleY, string textureFilename,
-             bool isRelScreenCoords, bool isTrueScale)
+             bool isRelScreenCoords = true, bool isTrueScale = false)
         {
             effectFilename = "logotech.fx";
             effectAddFilename = "logoaddtech.fx";
