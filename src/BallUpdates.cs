@@ -131,7 +131,7 @@ namespace RollinCoaster
       float f = 0;
       f += levent.GetRaceData().essenceAwardedCompleted;
       f += CalcWinPositionAddEssence(ball,xBalls);
-      f -= this.CalcWinPositionSubEssence(player, ball,xBalls);
+      f += this.CalcWinPositionSubEssence(player, ball,xBalls);
 
       // The total earned is never negative.
       if (f < 0f)
@@ -199,7 +199,7 @@ namespace RollinCoaster
         f *= 0.25f;
       }
       balSub += f;
-      // The result is returned as a non-positive number, while CalcWinEssence subtracts it.
+      // The result is returned as a non-positive number, which CalcWinEssence adds.
       return -balSub;
     }
 
