@@ -454,7 +454,7 @@ namespace RollinCoaster
                         string filename = fd.FileName;
                         // Only the file name is kept and placed under coaster/, so textures must
                         // be inside the texture folder's coaster subfolder.
-                        split = filename.Split(new char[] { '\\' });
+                        split = filename.Split(new char[] { '\\', '/' });
                         filename = split[split.Length - 1];
                         coaster.segments[currentSegment].textureFilenames[0] = "coaster/" + filename;
                         coaster.segments[currentSegment].LoadTexture(device, true);
@@ -481,7 +481,7 @@ namespace RollinCoaster
                     {
                         string[] split;
                         string filename = fd.FileName;
-                        split = filename.Split(new char[] { '\\' });
+                        split = filename.Split(new char[] { '\\', '/' });
                         filename = split[split.Length - 1];
                         coaster.segments[currentSegment].textureFilenames[1] = "coaster/" + filename;
                         coaster.segments[currentSegment].LoadTexture(device, true);
@@ -508,7 +508,7 @@ namespace RollinCoaster
                     {
                         string[] split;
                         string filename = fd.FileName;
-                        split = filename.Split(new char[] { '\\' });
+                        split = filename.Split(new char[] { '\\', '/' });
                         filename = split[split.Length - 1];
                         coaster.segments[currentSegment].textureFilenames[2] = "coaster/" + filename;
                         coaster.segments[currentSegment].LoadTexture(device, true);
@@ -537,7 +537,7 @@ namespace RollinCoaster
                         {
                             string[] split;
                             string filename = fd.FileName;
-                            split = filename.Split(new char[] { '\\' });
+                            split = filename.Split(new char[] { '\\', '/' });
                             filename = split[split.Length - 1];
                             coaster.railingsT[currentSegment, 0].textureFilename = "coaster/" + filename;
                             coaster.railingsT[currentSegment, 0].LoadTexture(device, true);
@@ -567,7 +567,7 @@ namespace RollinCoaster
                         {
                             string[] split;
                             string filename = fd.FileName;
-                            split = filename.Split(new char[] { '\\' });
+                            split = filename.Split(new char[] { '\\', '/' });
                             filename = split[split.Length - 1];
                             coaster.railingsT[currentSegment, 1].textureFilename = "coaster/" + filename;
                             coaster.railingsT[currentSegment, 1].LoadTexture(device, true);
@@ -1154,6 +1154,7 @@ namespace RollinCoaster
                 newSegments[i] = coaster.segments[i];
             }
             newSegments[coaster.nSegments-1].isLastSegment = true;
+            coaster.segments = newSegments;
 
 
             // railingsT always has nSegments-1 rows, one per gap between consecutive segment

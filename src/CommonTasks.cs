@@ -335,9 +335,9 @@ namespace RollinCoaster
 		{
 			if (ReadIsANullFromBinary(r)) return -1;
 			int length = r.ReadInt32();
-			// More items than remaining bytes means a corrupt file; stop a huge allocation.
+			// More items than remaining bytes means the file ends early; the loaders catch this.
 			if (length < 0 || (r.BaseStream.CanSeek && length > r.BaseStream.Length - r.BaseStream.Position))
-				throw new InvalidDataException("Invalid array length: " + length.ToString());
+				throw new EndOfStreamException("Invalid array length: " + length.ToString());
 			return length;
 		}
 

@@ -2060,7 +2060,7 @@ namespace RollinCoaster
                             timeUntilDelete = 4.0f;
                         }
 
-                        if (isExecute)
+                        if (isExecute && currentEntry < nPlayerFiles) // the last entry is "New player", not a file
                         {
 
                             string fullName = GameSetup.appDatapath + "/" + GameSetup.playerPath + "/" +

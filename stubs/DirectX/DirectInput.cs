@@ -762,6 +762,7 @@ namespace Microsoft.DirectX.DirectInput
             if (kind == Kind.Keyboard)
             {
                 KeyMessageFilter.Install();
+                KeyMessageFilter.Unfocused += OnUnfocusedKey;
                 control.KeyDown += OnKeyDown;
                 control.KeyUp += OnKeyUp;
             }
@@ -780,6 +781,7 @@ namespace Microsoft.DirectX.DirectInput
         private void Unhook()
         {
             if (control == null) return;
+            KeyMessageFilter.Unfocused -= OnUnfocusedKey;
             control.KeyDown -= OnKeyDown;
             control.KeyUp -= OnKeyUp;
             control.MouseMove -= OnMouseMove;
@@ -800,6 +802,14 @@ namespace Microsoft.DirectX.DirectInput
 
         private void OnKeyDown(object sender, KeyEventArgs e) { SetKey(e, true); }
         private void OnKeyUp(object sender, KeyEventArgs e) { SetKey(e, false); }
+
+        // DirectInput reads the keyboard while the application is in front, also when no control
+        // of it has the focus (as under Mono after a modal dialog has closed).
+        private void OnUnfocusedKey(Keys keyData, bool down)
+        {
+            if (control.ContainsFocus || Form.ActiveForm == null || Form.ActiveForm == control.FindForm())
+                SetKey(new KeyEventArgs(keyData), down);
+        }
 
         private void SetKey(KeyEventArgs e, bool down)
         {
@@ -868,6 +878,9 @@ namespace Microsoft.DirectX.DirectInput
 
         internal static long LastKeyLParam { get { return lastKeyLParam; } }
 
+        /// <summary>Key messages sent to no window (no control of the application has the focus).</summary>
+        internal static event Action<Keys, bool> Unfocused;
+
         internal static void Install()
         {
             if (installed) return;
@@ -878,7 +891,12 @@ namespace Microsoft.DirectX.DirectInput
         public bool PreFilterMessage(ref Message m)
         {
             if (m.Msg == WM_KEYDOWN || m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYDOWN || m.Msg == WM_SYSKEYUP)
+            {
                 lastKeyLParam = m.LParam.ToInt64();
+                if (m.HWnd == IntPtr.Zero && Unfocused != null)
+                    Unfocused(((Keys)m.WParam.ToInt32() & Keys.KeyCode) | Control.ModifierKeys,
+                        m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN);
+            }
             return false;
         }
     }
