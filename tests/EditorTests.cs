@@ -129,6 +129,12 @@ namespace RollinCoaster.Tests
             Assert.Equal(3, c.nSegments);                             // never below three
             Assert.True(c.segments[2].isLastSegment);
             Assert.Equal(2, c.railingsT.GetLength(0));
+
+            // After deletions, F12 in mode 6 (impose style walks segments.Length) runs on the shorter array.
+            Tap(Keys.D6);
+            Tap(Keys.F12);
+            Assert.Equal(c.nSegments, c.segments.Length);
+            Assert.Equal(3, c.nSegments);
         }
 
         [Fact]

@@ -259,6 +259,19 @@ namespace RollinCoaster.Tests
                 g.Up(Keys.ShiftKey);
                 Assert.Equal(1, GameMenu.nPlayerFiles);
                 Assert.Single(Directory.GetFiles(g.PlayerDir, "*.plr"));
+
+                // Held on "New player" (the entry after the last profile) it deletes nothing.
+                string kept = GameMenu.playerFileNames[0];
+                g.MoveTo(GameMenu.nPlayerFiles);
+                g.Down(Keys.ShiftKey | Keys.Shift);
+                g.Down(Keys.Delete | Keys.Shift);
+                GameRun.Until(() => g.Error != null || GameMenu.timeUntilDelete < -0.5f, 10, "countdown past zero");
+                g.Frames(5);
+                Assert.Null(g.Error);
+                g.Up(Keys.Delete | Keys.Shift);
+                g.Up(Keys.ShiftKey);
+                Assert.True(File.Exists(Path.Combine(g.PlayerDir, kept)));
+                Assert.Equal(1, GameMenu.nPlayerFiles);
             }
         }
 
