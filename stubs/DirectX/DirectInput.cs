@@ -804,10 +804,11 @@ namespace Microsoft.DirectX.DirectInput
         private void OnKeyUp(object sender, KeyEventArgs e) { SetKey(e, false); }
 
         // DirectInput reads the keyboard while the application is in front, also when no control
-        // of it has the focus (as under Mono after a modal dialog has closed).
+        // of it has the focus (as under Mono after a modal dialog has closed); a key released while
+        // any window of the application has the focus reads as released.
         private void OnUnfocusedKey(Keys keyData, bool down)
         {
-            if (control.ContainsFocus || Form.ActiveForm == null || Form.ActiveForm == control.FindForm())
+            if (!down || control.ContainsFocus || Form.ActiveForm == null || Form.ActiveForm == control.FindForm())
                 SetKey(new KeyEventArgs(keyData), down);
         }
 
@@ -878,7 +879,8 @@ namespace Microsoft.DirectX.DirectInput
 
         internal static long LastKeyLParam { get { return lastKeyLParam; } }
 
-        /// <summary>Key messages sent to no window (no control of the application has the focus).</summary>
+        /// <summary>Key messages sent to no window (no control of the application has the focus),
+        /// and key releases sent to any window of the application, its dialogs included.</summary>
         internal static event Action<Keys, bool> Unfocused;
 
         internal static void Install()
@@ -893,9 +895,9 @@ namespace Microsoft.DirectX.DirectInput
             if (m.Msg == WM_KEYDOWN || m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYDOWN || m.Msg == WM_SYSKEYUP)
             {
                 lastKeyLParam = m.LParam.ToInt64();
-                if (m.HWnd == IntPtr.Zero && Unfocused != null)
-                    Unfocused(((Keys)m.WParam.ToInt32() & Keys.KeyCode) | Control.ModifierKeys,
-                        m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN);
+                bool down = m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN;
+                if ((m.HWnd == IntPtr.Zero || !down) && Unfocused != null)
+                    Unfocused(((Keys)m.WParam.ToInt32() & Keys.KeyCode) | Control.ModifierKeys, down);
             }
             return false;
         }
