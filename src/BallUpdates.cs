@@ -210,62 +210,11 @@ namespace RollinCoaster
     public string[] GetUpdateDesc(RollinBall.ElementTypes element, PlayerData player)
     {
       string[] desc = new string[0];
-      float energyBonus = 0f;
-      float gripBonus = 0f;
-      float speedBonus = 0f;
-      float speedBoostBonus = 0f;
-
-      switch (element)
-      {
-        case RollinBall.ElementTypes.Fire:
-          energyBonus = 100 * AlignmentFactorFire(player.updateLevel);
-          break;
-        case RollinBall.ElementTypes.Earth:
-          gripBonus = 1 * AlignmentFactorEarth(player.updateLevel);
-          break;
-        case RollinBall.ElementTypes.Wind:
-          speedBonus = 1 * AlignmentFactorWind(player.updateLevel);
-          break;
-        case RollinBall.ElementTypes.Water:
-          speedBoostBonus = 1 * AlignmentFactorWater(player.updateLevel);
-          break;
-      }
-      float mult = 0f;
-      float mult0 = 2f;
-      switch (element)
-      {
-        case RollinBall.ElementTypes.Fire: mult = 10f; break;
-        case RollinBall.ElementTypes.Earth: mult = 7.5f; break;
-        case RollinBall.ElementTypes.Wind: mult = 7.5f; break;
-        case RollinBall.ElementTypes.Water: mult = 5f; break;
-      }
-      // The per-element mult is doubled by mult0. For example, Fire at level 3 adds 3 * 10 * 2 =
-      // 60 energy.
-      energyBonus = energyBonus + player.updateLevel[0] * mult * mult0;
-      switch (element)
-      {
-        case RollinBall.ElementTypes.Fire: mult = 0.075f; break;
-        case RollinBall.ElementTypes.Earth: mult = 0.100f; break;
-        case RollinBall.ElementTypes.Wind: mult = 0.05f; break;
-        case RollinBall.ElementTypes.Water: mult = 0.075f; break;
-      }
-      gripBonus = gripBonus + player.updateLevel[2] * mult * mult0;
-      switch (element)
-      {
-        case RollinBall.ElementTypes.Fire: mult = 0.075f; break;
-        case RollinBall.ElementTypes.Earth: mult = 0.05f; break;
-        case RollinBall.ElementTypes.Wind: mult = 0.100f; break;
-        case RollinBall.ElementTypes.Water: mult = 0.075f; break;
-      }
-      speedBonus = speedBonus + player.updateLevel[3] * mult * mult0;
-      switch (element)
-      {
-        case RollinBall.ElementTypes.Fire: mult = 0.05f; break;
-        case RollinBall.ElementTypes.Earth: mult = 0.075f; break;
-        case RollinBall.ElementTypes.Wind: mult = 0.075f; break;
-        case RollinBall.ElementTypes.Water: mult = 0.100f; break;
-      }
-      speedBoostBonus = speedBoostBonus + player.updateLevel[1] * mult * mult0;
+      float[] bonus = ElementBonuses(element, player.updateLevel);
+      float energyBonus = bonus[0];
+      float speedBoostBonus = bonus[1];
+      float gripBonus = bonus[2];
+      float speedBonus = bonus[3];
 
       bool bAdd;
       if (energyBonus > 0f) desc = CommonTasks.AddUniqueToArray(desc, "+" + energyBonus.ToString("N0") + " energy", out bAdd);
@@ -279,25 +228,84 @@ namespace RollinCoaster
     }
 
     /// <summary>
+    /// The bonuses a ball of this element gets at these upgrade levels, indexed like the upgrades
+    /// (energy, speedboost, grip, speed): the same formulas as UpdateForElement.
+    /// </summary>
+    private float[] ElementBonuses(RollinBall.ElementTypes element, float[] updateLevel)
+    {
+      float energyBonus = 0f;
+      float gripBonus = 0f;
+      float speedBonus = 0f;
+      float speedBoostBonus = 0f;
+
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire:
+          energyBonus = 100 * AlignmentFactorFire(updateLevel);
+          break;
+        case RollinBall.ElementTypes.Earth:
+          gripBonus = 1 * AlignmentFactorEarth(updateLevel);
+          break;
+        case RollinBall.ElementTypes.Wind:
+          speedBonus = 1 * AlignmentFactorWind(updateLevel);
+          break;
+        case RollinBall.ElementTypes.Water:
+          speedBoostBonus = 1 * AlignmentFactorWater(updateLevel);
+          break;
+      }
+      float mult = 0f;
+      float mult0 = 2f;
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire: mult = 10f; break;
+        case RollinBall.ElementTypes.Earth: mult = 7.5f; break;
+        case RollinBall.ElementTypes.Wind: mult = 7.5f; break;
+        case RollinBall.ElementTypes.Water: mult = 5f; break;
+      }
+      // The per-element mult is doubled by mult0. For example, Fire at level 3 adds 3 * 10 * 2 =
+      // 60 energy.
+      energyBonus = energyBonus + updateLevel[0] * mult * mult0;
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire: mult = 0.075f; break;
+        case RollinBall.ElementTypes.Earth: mult = 0.100f; break;
+        case RollinBall.ElementTypes.Wind: mult = 0.05f; break;
+        case RollinBall.ElementTypes.Water: mult = 0.075f; break;
+      }
+      gripBonus = gripBonus + updateLevel[2] * mult * mult0;
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire: mult = 0.075f; break;
+        case RollinBall.ElementTypes.Earth: mult = 0.05f; break;
+        case RollinBall.ElementTypes.Wind: mult = 0.100f; break;
+        case RollinBall.ElementTypes.Water: mult = 0.075f; break;
+      }
+      speedBonus = speedBonus + updateLevel[3] * mult * mult0;
+      switch (element)
+      {
+        case RollinBall.ElementTypes.Fire: mult = 0.05f; break;
+        case RollinBall.ElementTypes.Earth: mult = 0.075f; break;
+        case RollinBall.ElementTypes.Wind: mult = 0.075f; break;
+        case RollinBall.ElementTypes.Water: mult = 0.100f; break;
+      }
+      speedBoostBonus = speedBoostBonus + updateLevel[1] * mult * mult0;
+
+      return new float[] { energyBonus, speedBoostBonus, gripBonus, speedBonus };
+    }
+
+    /// <summary>
     /// Describes what one more level of the upgrade at index element would change (the upgrade
     /// indices follow the elements: Fire energy, Water speedboost, Earth grip, Wind speed). Returns
     /// one line per ball element whose bonuses would change, for example "Fire: +20 energy". The
-    /// level part and the alignment-scaled base bonus both count, with the same formulas as
-    /// GetUpdateDesc and UpdateForElement. elementalWeightsAffected gets one line per element whose
+    /// level part and the alignment-scaled base bonus both count (ElementBonuses, as in
+    /// GetUpdateDesc). elementalWeightsAffected gets one line per element whose
     /// alignment factor would change, with its old and new value.
     /// </summary>
     public string[] UpdateDescUpgrading(RollinBall.ElementTypes element, PlayerData player, out string[] elementalWeightsAffected)
     {
       string[] statNames = { "energy", "speedboost", "grip", "speed" };
-      // Level multipliers per ball element (Fire, Water, Earth, Wind) and upgrade index, before
-      // the common factor 2.
-      float[,] levelMult = {
-        { 10f, 0.050f, 0.075f, 0.075f },
-        { 5f, 0.100f, 0.075f, 0.075f },
-        { 7.5f, 0.075f, 0.100f, 0.050f },
-        { 7.5f, 0.075f, 0.050f, 0.100f } };
 
-      float[] levelsNow = (float[])player.updateLevel.Clone();
+      float[] levelsNow = player.updateLevel;
       float[] levelsUp = (float[])player.updateLevel.Clone();
       levelsUp[(Int32)element] += 1f;
 
@@ -309,13 +317,12 @@ namespace RollinCoaster
         RollinBall.ElementTypes ballElement = (RollinBall.ElementTypes)e;
         float alignNow = AlignmentFactor(ballElement, levelsNow);
         float alignUp = AlignmentFactor(ballElement, levelsUp);
+        float[] bonusNow = ElementBonuses(ballElement, levelsNow);
+        float[] bonusUp = ElementBonuses(ballElement, levelsUp);
         string line = "";
         for (int s = 0; s < 4; ++s)
         {
-          // The element's own stat (same index) has the base bonus: 100 energy or 1 otherwise,
-          // times the alignment factor.
-          float baseScale = (s == e) ? ((s == 0) ? 100f : 1f) : 0f;
-          float diff = baseScale * (alignUp - alignNow) + (levelsUp[s] - levelsNow[s]) * levelMult[e, s] * 2f;
+          float diff = bonusUp[s] - bonusNow[s];
           // Fractions are shown times 100, as in GetUpdateDesc.
           if (s > 0) diff *= 100f;
           if (Math.Abs(diff) < 0.5f) continue;
