@@ -342,6 +342,18 @@ namespace RollinCoaster
 		}
 
 		/// <summary>
+		/// Reads the header written by WriteArrayHeader and then the items, each with readItem.
+		/// </summary>
+		private static T[] ArrayFromBinary<T>(BinaryReader r, Func<BinaryReader, T> readItem)
+		{
+			int length = ReadArrayHeader(r);
+			if (length < 0) return null;
+			T[] arr = new T[length];
+			for (int i = 0; i < length; i++) arr[i] = readItem(r);
+			return arr;
+		}
+
+		/// <summary>
 		/// Strings are written with a flag of their own, since BinaryWriter cannot write null.
 		/// </summary>
 		public static void WriteToBinary(string[] arr, BinaryWriter w)
@@ -361,12 +373,7 @@ namespace RollinCoaster
 
 		public static string[] StringArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			string[] arr = new string[length];
-			for (int i = 0; i < length; i++)
-				arr[i] = ReadIsANullFromBinary(r) ? null : r.ReadString();
-			return arr;
+			return ArrayFromBinary(r, x => ReadIsANullFromBinary(x) ? null : x.ReadString());
 		}
 
 		public static void WriteToBinary(int[] arr, BinaryWriter w)
@@ -377,11 +384,7 @@ namespace RollinCoaster
 
 		public static int[] IntArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			int[] arr = new int[length];
-			for (int i = 0; i < length; i++) arr[i] = r.ReadInt32();
-			return arr;
+			return ArrayFromBinary(r, x => x.ReadInt32());
 		}
 
 		public static void WriteToBinary(float[] arr, BinaryWriter w)
@@ -392,11 +395,7 @@ namespace RollinCoaster
 
 		public static float[] FloatArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			float[] arr = new float[length];
-			for (int i = 0; i < length; i++) arr[i] = r.ReadSingle();
-			return arr;
+			return ArrayFromBinary(r, x => x.ReadSingle());
 		}
 
 		public static void WriteToBinary(bool[] arr, BinaryWriter w)
@@ -407,11 +406,7 @@ namespace RollinCoaster
 
 		public static bool[] BoolArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			bool[] arr = new bool[length];
-			for (int i = 0; i < length; i++) arr[i] = r.ReadBoolean();
-			return arr;
+			return ArrayFromBinary(r, x => x.ReadBoolean());
 		}
 
 		/// <summary>
@@ -440,11 +435,7 @@ namespace RollinCoaster
 
 		public static Vector3[] Vec3ArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			Vector3[] arr = new Vector3[length];
-			for (int i = 0; i < length; i++) arr[i] = Vec3FromBinary(r);
-			return arr;
+			return ArrayFromBinary(r, x => Vec3FromBinary(x));
 		}
 
 		/// <summary>
@@ -501,11 +492,7 @@ namespace RollinCoaster
 
 		public static JoystickHandler.Action[] JoystickActionFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			JoystickHandler.Action[] arr = new JoystickHandler.Action[length];
-			for (int i = 0; i < length; i++) arr[i] = (JoystickHandler.Action)r.ReadInt32();
-			return arr;
+			return ArrayFromBinary(r, x => (JoystickHandler.Action)x.ReadInt32());
 		}
 
 		/// <summary>
@@ -519,11 +506,7 @@ namespace RollinCoaster
 
 		public static Microsoft.DirectX.DirectInput.Key[] KeyArrayFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			Microsoft.DirectX.DirectInput.Key[] arr = new Microsoft.DirectX.DirectInput.Key[length];
-			for (int i = 0; i < length; i++) arr[i] = (Microsoft.DirectX.DirectInput.Key)r.ReadInt32();
-			return arr;
+			return ArrayFromBinary(r, x => (Microsoft.DirectX.DirectInput.Key)x.ReadInt32());
 		}
 
 		/// <summary>
@@ -537,11 +520,7 @@ namespace RollinCoaster
 
 		public static MouseKeyboardHandler.Action[] MouseActionFromBinary(BinaryReader r)
 		{
-			int length = ReadArrayHeader(r);
-			if (length < 0) return null;
-			MouseKeyboardHandler.Action[] arr = new MouseKeyboardHandler.Action[length];
-			for (int i = 0; i < length; i++) arr[i] = (MouseKeyboardHandler.Action)r.ReadInt32();
-			return arr;
+			return ArrayFromBinary(r, x => (MouseKeyboardHandler.Action)x.ReadInt32());
 		}
 
 		#endregion
