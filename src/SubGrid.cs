@@ -206,8 +206,7 @@ namespace RollinCoaster
                 for (int j = 0; j < subGridRows; j++)
                 {
                     isVisible[i, j] = camera.isVisible(AABB[i, j]);
-                    float distance = (camera.pos - AABB[i, j].centerPt).Length();
-                    isCoarse[i, j] = isUseMini && distance > GameSetup.useMiniDistance;
+                    isCoarse[i, j] = isUseMini && (camera.pos - AABB[i, j].centerPt).Length() > GameSetup.useMiniDistance;
                 }
             }
         }
