@@ -1596,7 +1596,7 @@ namespace RollinCoaster
                     {
                         // A long frame can pass several segments at once, and the loop counts them
                         // all.
-                        while (zoomInLvlStartFraction >= 1.0f)
+                        while (zoomInLvlStartFraction >= 1.0f && zoomInLvlStartCounter < maxCounterStart)
                         {
                             zoomInLvlStartFraction -= 1.0f;
                             zoomInLvlStartCounter++;

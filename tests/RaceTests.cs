@@ -199,6 +199,25 @@ namespace RollinCoaster.Tests
         }
 
         [Fact]
+        public void LevelStartFlyInEndsOnItsLastStepAfterALongFrame()
+        {
+            Coaster coaster = Rig.LoadCoaster();
+            var groundMap = new GroundMap(GameSetup.worldXSize, GameSetup.worldZSize, 2, 0f, "overlay.jpg");
+            var camera = new Camera();
+            var ball = new PlayerBall();
+            ball.PlaceBallAtCoasterStart(coaster, camera, Rig.Counter);
+            camera.InitZoomInAtLevelStart(new Random(1));
+            int last = Math.Min(70, coaster.nSegments) - 2;
+            camera.zoomInLvlStartCounter = last - 1;
+            Rig.Counter.dt = 0.5f;                    // three segments' worth in one frame
+            camera.ZoomInAtLevelStart(ball, groundMap, Rig.Counter, coaster, false);
+            Rig.Counter.dt = 0.02f;
+            camera.ZoomInAtLevelStart(ball, groundMap, Rig.Counter, coaster, false);
+            Assert.Equal(last, camera.zoomInLvlStartCounter);
+            Rig.Counter.dt = 0f;
+        }
+
+        [Fact]
         public void StarsAwardedKeepTheBestPerTrack()
         {
             var player = new PlayerData();
