@@ -51,6 +51,7 @@ namespace RollinCoaster
         public bool isLeftRailingPressed;
         public bool isSegmentDeleted;
         public bool isGenerateRandomPressed;
+        private bool isGenerateOutlayPressed, isGenerateHeightPressed, isMakeEvenHeightsPressed, isAddBumpPressed, isRemoveXsectionsPressed;
         public bool zKeyPressed, xKeyPressed, sKeyPressed, nKeyPressed, cKeyPressed, gKeyPressed;
         public bool isRightPressed, isLeftPressed, isFitPressed, isMtrlPressed, isTranspPressed;
         public bool dKeyPressed, uKeyPressed;
@@ -583,13 +584,13 @@ namespace RollinCoaster
         }
 
         /// <summary>
-        /// The copy buffers are sized from the first segment copied and never resized, so copying
-        /// and pasting assume all segments share the same nX.
+        /// The copy buffers grow when a segment with more points is copied; pasting assumes the
+        /// target segment's nX does not exceed the copied buffers.
         /// </summary>
         public void CopyProfile(Coaster coaster)
         {
             int nX = coaster.segments[currentSegment].nX;
-            if (xCopy == null)
+            if (xCopy == null || xCopy.Length < nX)
             {
                 xCopy = new float[nX];
                 yCopy = new float[nX];
@@ -1002,9 +1003,9 @@ namespace RollinCoaster
             //generate
             if (state[Key.F8])
             {
-                if (!isGenerateRandomPressed)
+                if (!isGenerateHeightPressed)
                 {
-                    isGenerateRandomPressed = true;
+                    isGenerateHeightPressed = true;
                     coaster.GenerateFollowHeights(groundMap);
                     isCalcCoaster = true;
                     coaster.AnalyzeForAI();
@@ -1012,7 +1013,7 @@ namespace RollinCoaster
             }
             else
             {
-                isGenerateRandomPressed = false;
+                isGenerateHeightPressed = false;
             }
         }
 
@@ -1023,9 +1024,9 @@ namespace RollinCoaster
             //generate
             if (state[Key.F9])
             {
-                if (!isGenerateRandomPressed)
+                if (!isMakeEvenHeightsPressed)
                 {
-                    isGenerateRandomPressed = true;
+                    isMakeEvenHeightsPressed = true;
                     coaster.GenerateEvenSlopes(groundMap);
                     isCalcCoaster = true;
                     coaster.AnalyzeForAI();
@@ -1033,7 +1034,7 @@ namespace RollinCoaster
             }
             else
             {
-                isGenerateRandomPressed = false;
+                isMakeEvenHeightsPressed = false;
             }
         }
 
@@ -1044,9 +1045,9 @@ namespace RollinCoaster
             //generate
             if (state[Key.B])
             {
-                if (!isGenerateRandomPressed)
+                if (!isAddBumpPressed)
                 {
-                    isGenerateRandomPressed = true;
+                    isAddBumpPressed = true;
                     coaster.GenerateAddBump(rand, groundMap);
                     isCalcCoaster = true;
                     coaster.AnalyzeForAI();
@@ -1054,7 +1055,7 @@ namespace RollinCoaster
             }
             else
             {
-                isGenerateRandomPressed = false;
+                isAddBumpPressed = false;
             }
         }
 
@@ -1065,9 +1066,9 @@ namespace RollinCoaster
             //generate
             if (state[Key.F11])
             {
-                if (!isGenerateRandomPressed)
+                if (!isRemoveXsectionsPressed)
                 {
-                    isGenerateRandomPressed = true;
+                    isRemoveXsectionsPressed = true;
                     coaster.GenerateRemoveXsections(groundMap, rand);
                     isCalcCoaster = true;
                     coaster.AnalyzeForAI();
@@ -1075,7 +1076,7 @@ namespace RollinCoaster
             }
             else
             {
-                isGenerateRandomPressed = false;
+                isRemoveXsectionsPressed = false;
             }
         }
         /// <summary>
@@ -1090,9 +1091,9 @@ namespace RollinCoaster
             //generate
             if (state[Key.F7])
             {
-                if (!isGenerateRandomPressed)
+                if (!isGenerateOutlayPressed)
                 {
-                    isGenerateRandomPressed = true;
+                    isGenerateOutlayPressed = true;
                     coaster = new Coaster();
                     coaster.GenerateRandomCoasterOutlay(rand);
                     coaster.CalcSegments(true);
@@ -1110,7 +1111,7 @@ namespace RollinCoaster
             }
             else
             {
-                isGenerateRandomPressed = false;
+                isGenerateOutlayPressed = false;
             }    
             return coaster;
         }
@@ -1197,11 +1198,11 @@ namespace RollinCoaster
             {
                 isChanged = true;
             }
-            if (mouse.buttons[1])
+            if (mouse.buttons[1] && currentSegment > 0)
             {
                 isChanged = true;
-                // The right button edits the previous segment instead, so it throws when segment 0
-                // is selected.
+                // The right button edits the previous segment instead; segment 0 has none, so it
+                // is ignored there.
                 seg = coaster.segments[currentSegment-1];
             }
             if (state != null)
@@ -1843,19 +1844,35 @@ namespace RollinCoaster
             }
 
             newRailingsT[coaster.nSegments - 2, 0] = new Coaster.CoasterRailing(coaster.segments[coaster.nSegments - 2], 0);
-            // The new railings reuse the previous row's texture and effect objects, so both rows
-            // at nSegments-3 must be non-null or this line throws.
-            newRailingsT[coaster.nSegments - 2, 0].texture = newRailingsT[coaster.nSegments - 3, 0].texture;
-            newRailingsT[coaster.nSegments - 2, 0].textureFilename = newRailingsT[coaster.nSegments - 3, 0].textureFilename;
-            newRailingsT[coaster.nSegments - 2, 0].effect = newRailingsT[coaster.nSegments - 3, 0].effect;
-            newRailingsT[coaster.nSegments - 2, 0].effectFilename = newRailingsT[coaster.nSegments - 3, 0].effectFilename;
+            // The new railings reuse the previous row's texture and effect objects when that row
+            // has a railing; otherwise they load their own.
+            if (newRailingsT[coaster.nSegments - 3, 0] != null)
+            {
+                newRailingsT[coaster.nSegments - 2, 0].texture = newRailingsT[coaster.nSegments - 3, 0].texture;
+                newRailingsT[coaster.nSegments - 2, 0].textureFilename = newRailingsT[coaster.nSegments - 3, 0].textureFilename;
+                newRailingsT[coaster.nSegments - 2, 0].effect = newRailingsT[coaster.nSegments - 3, 0].effect;
+                newRailingsT[coaster.nSegments - 2, 0].effectFilename = newRailingsT[coaster.nSegments - 3, 0].effectFilename;
+            }
+            else
+            {
+                newRailingsT[coaster.nSegments - 2, 0].LoadTexture(dev);
+                newRailingsT[coaster.nSegments - 2, 0].CreateEffect(dev);
+            }
             newRailingsT[coaster.nSegments - 2, 0].CreateVertexBuffer(dev);
 
             newRailingsT[coaster.nSegments - 2, 1] = new Coaster.CoasterRailing(coaster.segments[coaster.nSegments - 2], 1);
-            newRailingsT[coaster.nSegments - 2, 1].texture = newRailingsT[coaster.nSegments - 3, 1].texture;
-            newRailingsT[coaster.nSegments - 2, 1].textureFilename = newRailingsT[coaster.nSegments - 3, 1].textureFilename;
-            newRailingsT[coaster.nSegments - 2, 1].effect = newRailingsT[coaster.nSegments - 3, 1].effect;
-            newRailingsT[coaster.nSegments - 2, 1].effectFilename = newRailingsT[coaster.nSegments - 3, 1].effectFilename;
+            if (newRailingsT[coaster.nSegments - 3, 1] != null)
+            {
+                newRailingsT[coaster.nSegments - 2, 1].texture = newRailingsT[coaster.nSegments - 3, 1].texture;
+                newRailingsT[coaster.nSegments - 2, 1].textureFilename = newRailingsT[coaster.nSegments - 3, 1].textureFilename;
+                newRailingsT[coaster.nSegments - 2, 1].effect = newRailingsT[coaster.nSegments - 3, 1].effect;
+                newRailingsT[coaster.nSegments - 2, 1].effectFilename = newRailingsT[coaster.nSegments - 3, 1].effectFilename;
+            }
+            else
+            {
+                newRailingsT[coaster.nSegments - 2, 1].LoadTexture(dev);
+                newRailingsT[coaster.nSegments - 2, 1].CreateEffect(dev);
+            }
             newRailingsT[coaster.nSegments - 2, 1].CreateVertexBuffer(dev);
 
             coaster.railingsT = newRailingsT;

@@ -26,6 +26,7 @@ namespace RollinCoaster.Tests
 
         readonly float smoothFactor = RandomCoasterData.smoothFactor;
         readonly int minNz = RandomCoasterData.minNz;
+        readonly int nX = RandomCoasterData.nX;
         readonly string tmp = Path.Combine(Path.GetTempPath(), "rced" + Guid.NewGuid().ToString("N") + ".coaster");
         readonly MouseKeyboardHandler mouse = new MouseKeyboardHandler();
         readonly Camera camera = new Camera();
@@ -58,6 +59,7 @@ namespace RollinCoaster.Tests
         {
             RandomCoasterData.smoothFactor = smoothFactor;
             RandomCoasterData.minNz = minNz;
+            RandomCoasterData.nX = nX;
             CoasterEditor.isEditorMode = false;
             File.Delete(tmp);
         }
@@ -120,6 +122,15 @@ namespace RollinCoaster.Tests
             Tap(Keys.Return);                                         // not at the end: nothing
             Tap(Keys.Delete);
             Assert.Equal(n + 1, c.nSegments);
+
+            // With the last gap's railing turned off (NumPad1), Return still adds a segment with railings.
+            Select(n - 1);
+            if (c.railingsT[n - 1, 0] != null) Tap(Keys.NumPad1);
+            Assert.Null(c.railingsT[n - 1, 0]);
+            Tap(Keys.End);
+            Tap(Keys.Return);
+            Assert.Equal(n + 2, c.nSegments);
+            Assert.NotNull(c.railingsT[n, 0]);
 
             for (int i = 0; i < n + 2; i++)
             {
@@ -207,9 +218,17 @@ namespace RollinCoaster.Tests
         public void F7InMode6GeneratesRandomCoasterThatSavesAndLoads()
         {
             Coaster old = c;
+            Tap(Keys.D8);
+            Tap(Keys.C);                                              // copies this coaster's profile
             Tap(Keys.D6);
             Assert.Equal(Mode.GenerateRandom, ed.editorMode);
-            Tap(Keys.F7);
+            RandomCoasterData.nX = old.nX + 8;
+            Frame(Keys.F7);
+            Coaster generated = c;
+            Frame(Keys.F7);
+            Frame(Keys.F7);                                           // still held: one coaster
+            Frame();
+            Assert.Same(generated, c);
             Assert.NotSame(old, c);
             Assert.Equal(old.filename, c.filename);                   // saving still targets the same file
             Assert.True(c.nSegments >= 3);
@@ -218,6 +237,37 @@ namespace RollinCoaster.Tests
 
             c.SaveToFile(tmp);
             SamePositions(c, Load(tmp));
+
+            // A profile with more points than the one copied before is copied whole.
+            Tap(Keys.D8);
+            Tap(Keys.C);
+            Assert.Equal(c.segments[ed.currentSegment].x[c.nX - 1], ed.xCopy[c.nX - 1]);
+        }
+
+        [Fact]
+        public void RightButtonInIceMappingEditsThePreviousSegmentAndNothingOnTheFirst()
+        {
+            Select(2);
+            Tap(Keys.D4);
+            Assert.Equal(Mode.Icemapping, ed.editorMode);
+            float a0 = c.segments[1].mixingA0;
+            mouse.buttons[1] = true;
+            mouse.dx = -50;                                           // drags the first boundary by 0.1
+            Frame();
+            Assert.NotEqual(a0, c.segments[1].mixingA0);
+
+            mouse.buttons[1] = false;
+            mouse.dx = 0;
+            Tap(Keys.D2);
+            Select(0);
+            Tap(Keys.D4);
+            a0 = c.segments[0].mixingA0;
+            mouse.buttons[1] = true;
+            mouse.dx = -50;
+            Frame();
+            mouse.buttons[1] = false;
+            mouse.dx = 0;
+            Assert.Equal(a0, c.segments[0].mixingA0);
         }
 
         [Fact]
