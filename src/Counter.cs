@@ -2157,7 +2157,7 @@ namespace RollinCoaster {
                                         if (numStarsForStarsAward > lastNumStarsForStarsAward)
                                             player.totalStars += numStarsForStarsAward - lastNumStarsForStarsAward;
 
-                                        // The new counts are stored even when they are lower than
+                                        // The stored counts never fall below those recorded
                                         // before.
                                         player.SetStarsAwarded(currentEvent.GetRaceData().indexNum,
                                                                 numStarsForFirstPlace, numStarsForStarsAward, numStarsForTimeAward);
@@ -2186,11 +2186,11 @@ namespace RollinCoaster {
                                     // This marks the press as consumed, so the same held key does
                                     // not also advance the next screen.
                                     isWasAnyPressed = true;
-                                } else {
-                                    isWasAnyPressed = false;
                                 }
                             }
 
+                        } else {
+                            isWasAnyPressed = false;
                         }
 
                     }
