@@ -60,6 +60,7 @@ namespace RollinCoaster {
 					// and modes land at the index Direct3D uses. After 100 steps without a match
 					// the search stops and the default adapter is used.
 					while (!(adapIndex == j) & counter < 100) { adapters.MoveNext(); adapterInformation = (AdapterInformation)adapters.Current; adapIndex = (int)(adapterInformation.Adapter); displayModes[adapIndex] = adapterInformation.SupportedDisplayModes; counter++; }
+					displayModes[adapIndex] = adapterInformation.SupportedDisplayModes;
 					if (!(counter < 100)) { GameSetup.isUseDefaultAdapter = true; }
 					String mString = adapterInformation.Information.DeviceName;
 					mString = mString.Replace("/", "");
