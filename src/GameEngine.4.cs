@@ -168,22 +168,22 @@ namespace RollinCoaster
 			if (currentCourse.name == GameSetup.areaNames[1])
 			{
 				SkyBox.courseIndexNum=1; // wasteland
-				snowing.SetAsh();
+				if (GameSetup.isSnowing) snowing.SetAsh();
 			}
 			else if(currentCourse.name == GameSetup.areaNames[2])
 			{
 				SkyBox.courseIndexNum=2;
-				snowing.SetLava();
+				if (GameSetup.isSnowing) snowing.SetLava();
 			}
 			else if (currentCourse.name == GameSetup.areaNames[3])
 			{
 				SkyBox.courseIndexNum=3;
-				snowing.SetTerfa();
+				if (GameSetup.isSnowing) snowing.SetTerfa();
 			}
 			else
 			{
 				SkyBox.courseIndexNum=0; // laguna
-				snowing.SetFlash();
+				if (GameSetup.isSnowing) snowing.SetFlash();
 			}
 
 			groundMap = new GroundMap(GameSetup.worldXSize,GameSetup.worldZSize,groundMapSubgrid,GameSetup.worldHeight,"overlay.jpg");
