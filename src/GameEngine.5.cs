@@ -909,7 +909,7 @@ namespace RollinCoaster
                                 >= startingPoint.Y 
                             || !coaster.segments[ball.ride.lastStartingPointVisitied].isAStartingPoint)
                         {
-                            for (int i = ball.ride.lastStartingPointVisitied; i >= 0; i--)
+                            for (int i = ball.ride.lastStartingPointVisitied - 1; i >= 0; i--)
                             {
                                 if (coaster.segments[i].isAStartingPoint)
                                 {
@@ -917,9 +917,9 @@ namespace RollinCoaster
                                     break;
                                 }
                             }
-                            ball.ride.lastStartingPointVisitied = 0;
                             startingPoint = coaster.segments[ball.ride.lastStartingPointVisitied].pos;
-                            if (lava.Height(currentTrack, startingPoint.X, startingPoint.Z, counter)
+                            if (ball.ride.lastStartingPointVisitied == 0 &&
+                                lava.Height(currentTrack, startingPoint.X, startingPoint.Z, counter)
                                 >= startingPoint.Y)                        
                             {
                                 scoreObj.isLostDueToLava = true;
