@@ -154,6 +154,7 @@ namespace RollinCoaster
 				triangleCount = indicesCount/3; 
 
 				mId = readIntArray(sr, 2);
+				materialIndices = mId;
 
 				int maxMat = 0;
 				for(int m=0; m<mId.Length; m++)
