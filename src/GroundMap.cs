@@ -151,7 +151,7 @@ namespace RollinCoaster {
 			int filtsize = (int)Math.Floor((float)(width / 2.0f));
 
 			// Only cells at least filtsize from every edge are written into tempMap. The copy
-			// below then overwrites the whole heightmap with tempMap.
+			// below writes back only those cells, so the edge cells keep their heights.
 			for (int z = filtsize; z < numColsFine - filtsize; z++) {
 				for (int x = filtsize; x < numRowsFine - filtsize; x++) {
 					uint average = 0;
@@ -165,8 +165,8 @@ namespace RollinCoaster {
 				}
 			}
 
-			for (int z = 0; z < numColsFine; z++) {
-				for (int x = 0; x < numRowsFine; x++) {
+			for (int z = filtsize; z < numColsFine - filtsize; z++) {
+				for (int x = filtsize; x < numRowsFine - filtsize; x++) {
 					heightmap[z, x] = (ushort)(tempMap[z, x]);
 				}
 			}
@@ -444,7 +444,7 @@ namespace RollinCoaster {
 				for (int x = 0; x < numRowsFine; x++) {
 					// This overload scales by the deepest point, so the deepest cell becomes 255.
 					// The scale is returned to the caller.
-					localArr[z, x] = localArr[z, x] / maxVal * 255.0f; 
+					localArr[z, x] = maxVal > 0.0f ? localArr[z, x] / maxVal * 255.0f : 0.0f; 
 					bitmap.SetPixel(z, x, Color.FromArgb((int)(localArr[z, x]), (int)(localArr[z, x]), (int)(localArr[z, x])));
 				}
 			}
@@ -567,6 +567,7 @@ namespace RollinCoaster {
 			}
 			
 
+			bool isRemovedThisCall = false;
 			// pointer to the grid for the loop-up
 			for (int k = 0; k < subGrid.subGridCols; k++) {
 				for (int l = 0; l < subGrid.subGridRows; l++) {
@@ -638,13 +639,13 @@ namespace RollinCoaster {
 						} // end for jjj
 
 						// The counts are reduced only while isAlreadyRemoved is false. It is set
-						// after the first reduction and cleared only by CreateVertexBuffer, so
-						// later calls do not subtract again.
+						// after the first call that reduces them and cleared only by
+						// CreateVertexBuffer, so later calls do not subtract again.
 						if (intRemoved > 0 && !isAlreadyRemoved) {
 							subGrid.fineIndicesCount[k,l] -= intRemoved;
 							// Six removed indices are two triangles.
 							subGrid.fineTriangleCount[k, l] -= intRemoved / 3;
-							isAlreadyRemoved = true;
+							isRemovedThisCall = true;
 						}
 						subGrid.FillFineVertexBuffer(k, l, vertPos, vertNorm, vertTexture); 
 						subGrid.FillFineIndexBuffer(k, l, ind);
@@ -652,6 +653,7 @@ namespace RollinCoaster {
 					}
 				} // end for l
 			} // end for k
+			if (isRemovedThisCall) isAlreadyRemoved = true;
 		}
 		//
 		public void FillVertexBuffer(bool isRemoveThatIsInside, AxisAlignedBoundingBox AABBremove) {
@@ -711,6 +713,8 @@ namespace RollinCoaster {
 				cosTex[numColsCoarse - 1, jj] = tex[numColsFine - 1, j];
 				jj++;
 			}
+			cosPos[numColsCoarse - 1, numRowsCoarse - 1] = pos[numColsFine - 1, numRowsFine - 1];
+			cosTex[numColsCoarse - 1, numRowsCoarse - 1] = tex[numColsFine - 1, numRowsFine - 1];
 
 			for (int i = 0; i < numColsFine; i++) {
 				for (int j = 0; j < numRowsFine; j++) {
