@@ -1102,7 +1102,7 @@ public static class Intro {
                 float x1 = GameSetup.introLogoSegment1 + 5.0f - fSeg;
                 float factor = 1.0f - (x1 / 2.0f);
                 if (factor > 1.0f) factor = 1.0f; if (factor < 0) factor = 0.0f;
-                factor = FMath.Cos(factor * FMath.PI) * 0.5f + 0.5f;
+                factor = 0.5f - FMath.Cos(factor * FMath.PI) * 0.5f;
                 pos = factor * pos2 + (1 - factor) * pos;
                 right = factor * right2 + (1 - factor) * right;
                 up = factor * up2 + (1 - factor) * up;
