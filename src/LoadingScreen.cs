@@ -63,9 +63,10 @@ namespace RollinCoaster
 				scaleX = 1.0f/baseLogo.scaleX;
 				scaleY*= scaleX;
 				baseLogo.scaleY*= scaleX;
-				baseLogo.scaleX*= scaleY;
+				baseLogo.scaleX*= scaleX;
 				baseLogoAbove.scaleX*= scaleX;
-				baseLogoAbove.scaleY*= scaleY;
+				baseLogoAbove.scaleY*= scaleX;
+				scaleX = scaleY;
 			}
 			// Center the fitted picture. A scaleX of 0.5 gives an offsetX of 0.25, leaving equal
 			// margins on both sides.
