@@ -108,7 +108,7 @@ namespace RollinCoaster
 			// Resize a loaded map to the device's button count, keeping entries whose index still
 			// fits. New slots take the default value, Accelerate. For example, a saved 3-entry map
 			// on a 2-button mouse keeps entries 0 and 1.
-			if (nButtons!=buttonActionMap.Length)
+			if (buttonActionMap!=null && nButtons!=buttonActionMap.Length)
 			{
 				Action[] temp = new Action[nButtons];
 				for (int i=0;i<nButtons;i++)
@@ -166,9 +166,12 @@ namespace RollinCoaster
 			{
 				buttonActionMap = new Action[3];
 			}
-			buttonActionMap[0] = Action.Accelerate;
-			buttonActionMap[1] = Action.SpeedBoost;
-			buttonActionMap[2] = Action.Break;
+			if (buttonActionMap.Length>0)
+				buttonActionMap[0] = Action.Accelerate;
+			if (buttonActionMap.Length>1)
+				buttonActionMap[1] = Action.SpeedBoost;
+			if (buttonActionMap.Length>2)
+				buttonActionMap[2] = Action.Break;
 		}
 
 		public void DefaultMouseSetupAlreadyCreated()
