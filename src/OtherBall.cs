@@ -742,7 +742,7 @@ namespace RollinCoaster
 					xBalls[currentBallIndex].move.speed = newn1*n + t1;
 					xBalls[otherBallIndex].move.speed = newn2*n + t2;
 					//and move it out of our way
-					xBalls[otherBallIndex].move.position += n*(dist + xBalls[otherBallIndex].rollinProp.radius*0.05f);
+					xBalls[otherBallIndex].move.position += n*(-dist + xBalls[otherBallIndex].rollinProp.radius*0.05f);
 
 				} //end if dist < 0
 			} //end for otherBallIndex
