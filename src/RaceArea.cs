@@ -218,10 +218,17 @@ namespace RollinCoaster
                 returnArray[coasterNum].LoadTexture(dev);
                 returnArray[coasterNum].CreateVertexBuffer(dev);
                 returnArray[coasterNum].CreateSimpleCoasterEffect(dev);
-                // Coaster m is filled from track m. This pairing holds only while each track has
-                // its own coaster file, since a shared file shortens returnArray relative to
-                // tracksInCourse.
-                returnArray[coasterNum].FillVertexBuffer(tracksInCourse[coasterNum]);
+                // Each coaster is filled from the first track that uses its coaster file.
+                Track fillTrack = tracksInCourse[0];
+                foreach (Track rTrack in tracksInCourse)
+                {
+                    if (rTrack.coasterFilename == coasterFilenames[coasterNum])
+                    {
+                        fillTrack = rTrack;
+                        break;
+                    }
+                }
+                returnArray[coasterNum].FillVertexBuffer(fillTrack);
             }
 
             return returnArray;
