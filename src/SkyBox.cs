@@ -504,8 +504,8 @@ namespace RollinCoaster
 		}
 		public void DrawSky(Device device)
 		{
-			// Uses non-short-circuit |, so a null vertexBuffer would still reach .Disposed.
-			if ((vertexCount <= 0) | (triangleCount <= 0) | (vertexBuffer == null) |
+			// Uses short-circuit ||, so a null vertexBuffer never reaches .Disposed.
+			if ((vertexCount <= 0) || (triangleCount <= 0) || (vertexBuffer == null) ||
 				(vertexBuffer.Disposed))
 				return;
 
