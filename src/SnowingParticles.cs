@@ -94,7 +94,7 @@ namespace RollinCoaster
 			// Only when acceleration is small against the fall speed is the fall treated as
 			// constant speed; otherwise a fixed 10 seconds is used. Example: fallVelocity -30,
 			// heightRange 200 gives 2*200/-30 = -13.3, returned as 13.3.
-			if( acc / fallVelocity < 0.001f )
+			if( Math.Abs(acc / fallVelocity) < 0.001f )
 			{
 				// A fallVelocity of zero with zero acceleration gives 0/0, which is NaN, so the
 				// test fails and 10 seconds is returned instead of dividing by zero.
