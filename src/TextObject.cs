@@ -232,6 +232,8 @@ namespace RollinCoaster
 				case FontType.futurelook:
 				{
 					fontIndexData = new char[26,4];
+					lineMaxLen = 26;
+					nLines = 4;
 					string stringl = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
 					for (i=0; i<stringl.Length; i++)
 						fontIndexData[i, 0] = stringl[i];
