@@ -1640,7 +1640,7 @@ namespace RollinCoaster
             for (int i = 0; i <= 1; i++)
                 for (int k = 0; k < nSegments - 1; k++)
                 {
-                    railingsT[k, i] = new CoasterRailing(segments[k], (int)i);
+                    railingsT[k, i] = new CoasterRailing(segments[k], i);
                 }
         }
 
@@ -1656,7 +1656,7 @@ namespace RollinCoaster
                 {
                     if (railingsT[k, i] != null)
                     {
-                        railingsT[k, i].CalcRailing(segments[k], (int)i);
+                        railingsT[k, i].CalcRailing(segments[k], i);
                         railingsT[k, i].DisposeVertexBuffer();
                         railingsT[k, i].CreateVertexBuffer(device);
                         railingsT[k, i].FillVertexBuffer();
@@ -1671,8 +1671,8 @@ namespace RollinCoaster
 
             for (int k = 0; k < nSegments - 1; k++)
             {
-                railingsT[k, 0] = new CoasterRailing(segments[k], (int)0);
-                railingsT[k, 1] = new CoasterRailing(segments[k], (int)1);
+                railingsT[k, 0] = new CoasterRailing(segments[k], 0);
+                railingsT[k, 1] = new CoasterRailing(segments[k], 1);
             }
         }
 
@@ -3255,7 +3255,7 @@ namespace RollinCoaster
         public void CalcSegment()
         {
             // At least 7 underside points. With nX 40: n2 = 7 and nSurf = 29.
-            int n2 = Math.Max(7, (int)(nX - 4) / 5);
+            int n2 = Math.Max(7, (nX - 4) / 5);
             nSurf = nX - 4 - n2;
             nX = nSurf + n2 + 4;
             segmentPos = new Vector3[nX];

@@ -410,7 +410,7 @@ namespace RollinCoaster {
         /// <summary>
         /// Sun max pitch, float.
         /// </summary>
-        public float sunMaxPitch = (float) 0.22222222f * FMath.PI;
+        public float sunMaxPitch = 0.22222222f * FMath.PI;
 
         #endregion
 
@@ -2971,7 +2971,7 @@ namespace RollinCoaster {
                 w, h, colw);
             h += (int)(fSizeBS * 1.5f);
 
-            this.fontBoostersMedium.DrawText(null, ((CoasterEditor.EditorMode)editor.editorMode).ToString(),
+            this.fontBoostersMedium.DrawText(null, editor.editorMode.ToString(),
                 w, h, colw);
             h += (int)(fSizeBM * 1.5f);
 
@@ -3083,7 +3083,7 @@ namespace RollinCoaster {
             // The overview text sits seven small lines above the bottom edge.
             int yShadow = (int)(fSizeBS * 1.5f) * 7;
 
-            string overallInfo = "Coaster filename: " + coaster.filename + "\n" + ((CoasterEditor.ViewMode)editor.viewMode).ToString()
+            string overallInfo = "Coaster filename: " + coaster.filename + "\n" + editor.viewMode.ToString()
                     + " view. NumPad1/2 to toggle railing. HOME/END goto start/end.\nF5-Save, F6-Load"
                     + "\nCamera movement: A, D, W, S, R, F, Z, X, Arrow keys"
                     + "\nView-mode: F1 - Along, F2 - Top, F3 - Free"

@@ -54,12 +54,12 @@ namespace RollinCoaster {
 			try {
 				for (int j = 0; j < numAdapters; j++) {
 					adapterInformation = (AdapterInformation)adapters.Current;
-					int adapIndex = (int)(adapterInformation.Adapter);
+					int adapIndex = adapterInformation.Adapter;
 					int counter = 0;
 					// Advance the enumerator until the adapter's own ordinal matches j, so names
 					// and modes land at the index Direct3D uses. After 100 steps without a match
 					// the search stops and the default adapter is used.
-					while (!(adapIndex == j) & counter < 100) { adapters.MoveNext(); adapterInformation = (AdapterInformation)adapters.Current; adapIndex = (int)(adapterInformation.Adapter); displayModes[adapIndex] = adapterInformation.SupportedDisplayModes; counter++; }
+					while (!(adapIndex == j) & counter < 100) { adapters.MoveNext(); adapterInformation = (AdapterInformation)adapters.Current; adapIndex = adapterInformation.Adapter; displayModes[adapIndex] = adapterInformation.SupportedDisplayModes; counter++; }
 					displayModes[adapIndex] = adapterInformation.SupportedDisplayModes;
 					if (!(counter < 100)) { GameSetup.isUseDefaultAdapter = true; }
 					String mString = adapterInformation.Information.DeviceName;
@@ -68,7 +68,7 @@ namespace RollinCoaster {
 					mString = mString.Replace(".", "");
 					// Path separators and dots are removed from the device name, and the
 					// description is appended after a colon.
-					adapterNames[(int)(adapterInformation.Adapter)] = mString + ":" + adapterInformation.Information.Description;
+					adapterNames[adapterInformation.Adapter] = mString + ":" + adapterInformation.Information.Description;
 				}
 			}
 			catch (Exception e) {
@@ -85,7 +85,7 @@ namespace RollinCoaster {
 			// adapter replaces it.
 			if (adapterNumToUse < 0 | adapterNumToUse >= numAdapters) { GameSetup.isUseDefaultAdapter = true; }
 			if (GameSetup.isUseDefaultAdapter) {
-				adapterInformation = (AdapterInformation)adapters.Default;
+				adapterInformation = adapters.Default;
 				displayModes[adapterInformation.Adapter] = adapterInformation.SupportedDisplayModes;
 				adapterNumToUse = adapterInformation.Adapter;
 			}

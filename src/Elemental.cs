@@ -455,7 +455,7 @@ namespace RollinCoaster
 							// between. Once done the flag clears and the spirit stays on its track
 							// point. fromPos is set only in one random branch of
 							// SetAsFollowCoaster.
-							float tt = (float)closeInTime/(float)(closeInTimeUntilThere);
+							float tt = closeInTime/closeInTimeUntilThere;
 
 							position = tt * position + (1.0f - tt) * fromPos;
 						}
@@ -510,7 +510,7 @@ namespace RollinCoaster
 
 					// Trail sparks start behind the spirit, offset against its velocity by a time
 					// based on the lead sparks' lifetime, so the trail lags the head.
-					sparksTrail[e].AddSpark(position + sparksTrail[e].CalcSparkVariationAdd(0.2f, rand) - speed * (((float)sparksLead[e].lifetime0 * 0.05f) + counter.dt * ((float)i/(float)(nSpark+1))),
+					sparksTrail[e].AddSpark(position + sparksTrail[e].CalcSparkVariationAdd(0.2f, rand) - speed * ((sparksLead[e].lifetime0 * 0.05f) + counter.dt * ((float)i/(float)(nSpark+1))),
 						sparksTrail[e].CalcSparkVariationAdd(0.5f, rand), col, s0, rand, counter);
 				}
 			}

@@ -536,7 +536,7 @@ namespace RollinCoaster
             string tempCurrentDRPMmaxStr, tempCurrentRPMmeanStr, tempCurrentSpeedMaxStr, tempCurrentSpeedMeanStr;
             bool isChange = player.CheckLevelRPMForRecord(currentEvent.GetRaceData(),
                 currentTrack.rpmMaxTmp, (float)currentTrack.rpmMeanTmp,
-                (float)currentTrack.speedMaxTmp, (float)currentTrack.speedMeanTmp,
+                currentTrack.speedMaxTmp, (float)currentTrack.speedMeanTmp,
                 out goldRPMmaxStr, out tempCurrentDRPMmaxStr,
                 out goldRPMmeanStr, out tempCurrentRPMmeanStr,
                 out goldspeedmaxStr, out tempCurrentSpeedMaxStr,

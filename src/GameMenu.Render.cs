@@ -41,21 +41,21 @@ namespace RollinCoaster
 			// counters are active, the fade-in check below runs last and its alpha wins.
 			if (bringDownMenuCounter>0)
 			{
-				colWhite.Alpha=(float) bringDownMenuCounter;
-				colBlack.Alpha=(float) bringDownMenuCounter;
-				normal=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, (float) bringDownMenuCounter);
+				colWhite.Alpha=bringDownMenuCounter;
+				colBlack.Alpha=bringDownMenuCounter;
+				normal=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, bringDownMenuCounter);
 			}
 
 			if (bringUpMenuCounter<1)
 			{
-				colWhite.Alpha=(float) bringUpMenuCounter;
-				colBlack.Alpha=(float) bringUpMenuCounter;
-				normal=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, (float) bringUpMenuCounter);
+				colWhite.Alpha=bringUpMenuCounter;
+				colBlack.Alpha=bringUpMenuCounter;
+				normal=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, bringUpMenuCounter);
 			}
 
 			if (isExitGameUnderway)
 			{
-				ruta3Color=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, (float) bringDownMenuCounter);
+				ruta3Color=CommonTasks.ColorFromRGBA((float) 0,(float) 0,(float) 0, bringDownMenuCounter);
 			}
 
 			// The panel height follows the rutaborder values; the width is then clamped to the
@@ -208,7 +208,7 @@ namespace RollinCoaster
 				buttonBack.RenderButton(device,
 					menuTitle.offsetX-buttonBack.sizeX*1.2f,
 					menuTitle.offsetY+menuTitle.sizeY*0.1f,
-					normal,isButtonBackOver,null,null,(int) -1,counter,camera,light);
+					normal,isButtonBackOver,null,null,-1,counter,camera,light);
 
 				// Pixel rectangle used for mouse hit testing of the back button.
 				buttonBackXpos=(int) (buttonBack.offsetX*GameSetup.windowSizeX);
@@ -564,7 +564,7 @@ namespace RollinCoaster
                                 lastedColBlank,
                                 isButtonHighlighted,
                                 numbers[texInd], numbersNM[texInd],
-                                (int)f, counter, camera, light);
+                                f, counter, camera, light);
 
 					float displayedY=y;
 					float displayedSizeY=buttons[entriesInd[f]].sizeY;
@@ -613,7 +613,7 @@ namespace RollinCoaster
 				buttonUp.RenderButton(device,
 					leftCenterAround-buttonUp.sizeX/2, 
 					upperButtonsBorder-buttonUp.sizeY*0.5f,
-					normal,isButtonUpOver,null,null,(int) -1,counter,camera,light);
+					normal,isButtonUpOver,null,null,-1,counter,camera,light);
 
 				buttonUpXpos=(int) (buttonUp.offsetX*GameSetup.windowSizeX);
 				buttonUpYpos=(int) (buttonUp.offsetY*GameSetup.windowSizeY);
@@ -626,7 +626,7 @@ namespace RollinCoaster
 				buttonDown.RenderButton(device,
 					leftCenterAround-buttonUp.sizeX/2, 
 					lowerButtonsBorder-buttonDown.sizeY*0.5f,
-					normal,isButtonDownOver,null,null,(int) -1,counter,camera,light);
+					normal,isButtonDownOver,null,null,-1,counter,camera,light);
 
 				buttonDownXpos=(int) (buttonDown.offsetX*GameSetup.windowSizeX);
 				buttonDownYpos=(int) (buttonDown.offsetY*GameSetup.windowSizeY);
@@ -743,7 +743,7 @@ namespace RollinCoaster
 				for (int f=0;f<numTextStringsToDisplaySide;f++)
 				{
 					Microsoft.DirectX.Direct3D.ColorValue towRed=txt[f].color;
-					towRed.Alpha=(float) displayInfoAtSideCounter;
+					towRed.Alpha=displayInfoAtSideCounter;
 					// The side text alpha is limited by both the side-info fade and the menu fade.
 					// It overrides the assignment just above.
 					towRed.Alpha=Math.Min(displayInfoAtSideCounter,Math.Max(bringUpMenuCounter,bringDownMenuCounter));
@@ -793,7 +793,7 @@ namespace RollinCoaster
 					displayImagePos,
 					ruta3ColorDim ,false,
 					numbers[timeIndRolled2],numbersNM[timeIndRolled2],
-					(int) -1,counter,camera,light);
+					-1,counter,camera,light);
 			}
 	
 				/////////////////////////////////////////

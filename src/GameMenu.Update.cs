@@ -1240,10 +1240,10 @@ namespace RollinCoaster
 
                             // setup time and daytime
                             float[] timeData = new float[2];
-                            timeData[0] = (float)currentEvent.trackRaceData[0].timeHour +
-                                ((float)currentEvent.trackRaceData[0].timeMinute / 60.0f);
-                            timeData[1] = (float)currentEvent.trackRaceData[0].timeHour +
-                                ((float)currentEvent.trackRaceData[currentEvent.trackRaceData.Length - 1].timeMinute / 60.0f) +
+                            timeData[0] = currentEvent.trackRaceData[0].timeHour +
+                                (currentEvent.trackRaceData[0].timeMinute / 60.0f);
+                            timeData[1] = currentEvent.trackRaceData[0].timeHour +
+                                (currentEvent.trackRaceData[currentEvent.trackRaceData.Length - 1].timeMinute / 60.0f) +
                                 1.0f;
 
                             string[] timeString = { "", "" };
@@ -2550,8 +2550,8 @@ namespace RollinCoaster
 
                 for (int n = 0; n < ncn; n++)
                 {
-                    Vector3 aPos = new Vector3((float)xpos[currentEntry] / (float)GameSetup.windowSizeX + (float)rand.NextDouble() * (float)dx[currentEntry] / (float)GameSetup.windowSizeX,
-                        (float)ypos[currentEntry] / (float)GameSetup.windowSizeY + (float)rand.NextDouble() * (float)dy[currentEntry] / (float)GameSetup.windowSizeY,
+                    Vector3 aPos = new Vector3(xpos[currentEntry] / (float)GameSetup.windowSizeX + (float)rand.NextDouble() * dx[currentEntry] / (float)GameSetup.windowSizeX,
+                        ypos[currentEntry] / (float)GameSetup.windowSizeY + (float)rand.NextDouble() * dy[currentEntry] / (float)GameSetup.windowSizeY,
                         0.0f);
                     aPos.X = aPos.X * 2.0f - 1.0f;
                     aPos.Y = (1.0f - aPos.Y) * 2.0f - 1.0f;
@@ -2672,8 +2672,8 @@ namespace RollinCoaster
 
                 for (int n = 0; n < 200; n++)
                 {
-                    Vector3 aPos = new Vector3((float)xpos[currentEntry] / (float)GameSetup.windowSizeX + (float)rand.NextDouble() * buttons[entriesInd[currentEntry]].sizeX,
-                        (float)ypos[currentEntry] / (float)GameSetup.windowSizeY + (float)rand.NextDouble() * buttons[entriesInd[currentEntry]].sizeY,
+                    Vector3 aPos = new Vector3(xpos[currentEntry] / (float)GameSetup.windowSizeX + (float)rand.NextDouble() * buttons[entriesInd[currentEntry]].sizeX,
+                        ypos[currentEntry] / (float)GameSetup.windowSizeY + (float)rand.NextDouble() * buttons[entriesInd[currentEntry]].sizeY,
                         0.0f);
                     aPos.X = aPos.X * 2.0f - 1.0f;
                     aPos.Y = (1.0f - aPos.Y) * 2.0f - 1.0f;

@@ -233,7 +233,7 @@ namespace RollinCoaster
                     texture.Dispose();
             }
             // Pool.Managed lets the texture survive a device reset without reloading.
-            texture = Texture.FromBitmap(device, (System.Drawing.Bitmap)bitmap, Usage.None, Pool.Managed);
+            texture = Texture.FromBitmap(device, bitmap, Usage.None, Pool.Managed);
         }
 
         /// <summary>

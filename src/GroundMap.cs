@@ -148,7 +148,7 @@ namespace RollinCoaster {
 
 			// Each cell averages a (2f+1) by (2f+1) block. Example: width 5 gives f = 2 and 25
 			// samples.
-			int filtsize = (int)Math.Floor((float)(width / 2.0f));
+			int filtsize = (int)Math.Floor(width / 2.0f);
 
 			// Only cells at least filtsize from every edge are written into tempMap. The copy
 			// below writes back only those cells, so the edge cells keep their heights.

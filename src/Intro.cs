@@ -627,7 +627,7 @@ public static class Intro {
                 textObject[numText].SetSize(textSizeS); textYAdd[numText] = 1.2f; numText++;
                 // During the first caption, the slow-motion factor falls by 0.30 per true second
                 // and is floored at 0.05. From 1.0 it reaches the floor in about 3.2 s.
-                counter.isZoomOutEvent = true; counter.zoomOutTimeDelayFactor -= (float)counter.dtTrue * 0.30f;
+                counter.isZoomOutEvent = true; counter.zoomOutTimeDelayFactor -= counter.dtTrue * 0.30f;
                 if (counter.zoomOutTimeDelayFactor < 0.05f) counter.zoomOutTimeDelayFactor = 0.05f;
             }
             else if (textCounter > startTime + introTime * 1 + breakTime * 1 & textCounter < startTime + introTime * 2 + breakTime * 1) {
@@ -653,7 +653,7 @@ public static class Intro {
                 // Later the factor climbs back at the same rate. Slow motion ends once it reaches
                 // 1.0.
                 if (counter.isZoomOutEvent) {
-                    counter.zoomOutTimeDelayFactor += (float)counter.dtTrue * 0.30f;
+                    counter.zoomOutTimeDelayFactor += counter.dtTrue * 0.30f;
                     if (counter.zoomOutTimeDelayFactor >= 1.0f) {
                         counter.isZoomOutEvent = false;
                         counter.zoomOutTimeDelayFactor = 1.0f;
@@ -968,7 +968,7 @@ public static class Intro {
             float coasterSpeed = 0.02f / 3.0f;
             if (eventNum == 0 | eventNum == 1) {
                 coasterSpeed = 0.02f / 3.0f;
-                coasterPos += (float)counter.dt * coasterSpeed;
+                coasterPos += counter.dt * coasterSpeed;
                 // The position is clamped just below 1 so that floor(fSeg) stays a valid segment
                 // index.
                 if (coasterPos > 1.0f - 0.0001f) coasterPos = 1.0f - 0.0001f;
@@ -1046,7 +1046,7 @@ public static class Intro {
                     camera.pos = pos; camera.look = look; camera.right = right; camera.up = up;
                 }
                 else {
-                    camera.Fly(pos, look, right, 3.5f, (float)counter.dt);
+                    camera.Fly(pos, look, right, 3.5f, counter.dt);
                 }
 
                 camera.BuildView();
@@ -1086,7 +1086,7 @@ public static class Intro {
                     up2.Normalize();
                     right2 = Vector3.Cross(up2, look2);
                     right2.Normalize();
-                    camera.FollowABallGetVectors(balls[ballFollowN], (float)counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
+                    camera.FollowABallGetVectors(balls[ballFollowN], counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
                 }
 
                 right = coaster.segments[segment].right[n, nZ];
@@ -1111,7 +1111,7 @@ public static class Intro {
                 look = Vector3.Cross(right, up);
                 look.Normalize();
 
-                camera.Fly(pos, look, right, 6.0f, (float)counter.dt);
+                camera.Fly(pos, look, right, 6.0f, counter.dt);
 
                 camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
 
@@ -1156,7 +1156,7 @@ public static class Intro {
                     up2.Normalize();
                     right2 = Vector3.Cross(up2, look2);
                     right2.Normalize();
-                    camera.FollowABallGetVectors(balls[ballFollowN], (float)counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
+                    camera.FollowABallGetVectors(balls[ballFollowN], counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
                 }
 
                 {
@@ -1165,7 +1165,7 @@ public static class Intro {
                     up3.Normalize();
                     right3 = Vector3.Cross(up3, look3);
                     right3.Normalize();
-                    camera.FollowABallGetVectors(balls[ballFollowNew], (float)counter.dt, counter, ref look3, ref right3, ref up3, ref pos3);
+                    camera.FollowABallGetVectors(balls[ballFollowNew], counter.dt, counter, ref look3, ref right3, ref up3, ref pos3);
                 }
 
                 // Over 5 s the view crossfades from the current ball (basis 2) to the new one
@@ -1181,7 +1181,7 @@ public static class Intro {
                 look = Vector3.Cross(right, up);
                 look.Normalize();
 
-                camera.Fly(pos, look, right, 7.0f, (float)counter.dt);
+                camera.Fly(pos, look, right, 7.0f, counter.dt);
 
                 camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
 
@@ -1205,8 +1205,8 @@ public static class Intro {
 
         else if (introType == IntroType.PressStartFirstTime) {
             // The camera drifts forward and sideways at 10 units per second with no coaster path.
-            camera.pos += camera.look * (float)counter.dt * 10.0f;
-            camera.pos += camera.right * (float)counter.dt * 10.0f;
+            camera.pos += camera.look * counter.dt * 10.0f;
+            camera.pos += camera.right * counter.dt * 10.0f;
 
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
 
@@ -1223,7 +1223,7 @@ public static class Intro {
             coasterSpeed = 0.02f;
             // This sequence runs the coaster backwards at 0.02 per second, so a lap takes 50 s.
             // Below 0 it wraps to 0.9.
-            coasterPos -= (float)counter.dt * coasterSpeed;
+            coasterPos -= counter.dt * coasterSpeed;
             if (coasterPos < 0) coasterPos = 0.9f;
 
 
@@ -1287,7 +1287,7 @@ public static class Intro {
             else {
                 // The true dt is used here, so the flight is not slowed by the zoom effect this
                 // branch sets.
-                camera.Fly(pos10, look, right, 5.0f, (float)counter.dtTrue);
+                camera.Fly(pos10, look, right, 5.0f, counter.dtTrue);
             }
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
 
@@ -1335,7 +1335,7 @@ public static class Intro {
                 up2.Normalize();
                 right2 = Vector3.Cross(up2, look2);
                 right2.Normalize();
-                camera.FollowABallGetVectors(balls[ballFollowN], (float)counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
+                camera.FollowABallGetVectors(balls[ballFollowN], counter.dt, counter, ref look2, ref right2, ref up2, ref pos2);
             }
 
             pos = pos2;
@@ -1353,7 +1353,7 @@ public static class Intro {
                 isJustInited = false;
             }
             else {
-                camera.Fly(pos, look, right, 7.0f, (float)counter.dt);
+                camera.Fly(pos, look, right, 7.0f, counter.dt);
             }
 
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
@@ -1362,52 +1362,52 @@ public static class Intro {
         else if (introType == IntroType.CutScenePart2) {
             // The camera flies forward at 65 while rising and drifting left at 20, and the view
             // slowly pitches.
-            camera.pos += camera.look * (float)counter.dt * 65.0f;
-            camera.pos -= camera.right * (float)counter.dt * 20.0f;
-            camera.pos += camera.up * (float)counter.dt * 20.0f;
-            camera.look.Y += (float)counter.dt * 0.003f;
-            camera.look.Z -= (float)counter.dt * 0.007f;
+            camera.pos += camera.look * counter.dt * 65.0f;
+            camera.pos -= camera.right * counter.dt * 20.0f;
+            camera.pos += camera.up * counter.dt * 20.0f;
+            camera.look.Y += counter.dt * 0.003f;
+            camera.look.Z -= counter.dt * 0.007f;
             camera.right.Normalize(); camera.look.Normalize();
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
             camera.BuildView();
 
             // Ash thins at 0.02 per second down to 9.
-            currentArea.volcanoAshAmount -= (float)counter.dt * 0.020f; if (currentArea.volcanoAshAmount < 9) currentArea.volcanoAshAmount = 9;
+            currentArea.volcanoAshAmount -= counter.dt * 0.020f; if (currentArea.volcanoAshAmount < 9) currentArea.volcanoAshAmount = 9;
 
             // The sky blends toward this area's skybox over 30 s and stays at 1.
-            SkyBox.courseChangeFactor += (float)counter.dt * (1 / 30.0f);
+            SkyBox.courseChangeFactor += counter.dt * (1 / 30.0f);
             if (SkyBox.courseChangeFactor > 1.0f) SkyBox.courseChangeFactor = 1.0f;
         }
         else if (introType == IntroType.CutScenePart3) {
-            camera.pos += camera.look * (float)counter.dt * 90.0f;
+            camera.pos += camera.look * counter.dt * 90.0f;
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
             camera.BuildView();
 
-            currentArea.volcanoAshAmount -= (float)counter.dt * 0.010f; if (currentArea.volcanoAshAmount < 4) currentArea.volcanoAshAmount = 4;
+            currentArea.volcanoAshAmount -= counter.dt * 0.010f; if (currentArea.volcanoAshAmount < 4) currentArea.volcanoAshAmount = 4;
 
-            SkyBox.courseChangeFactor += (float)counter.dt * (1 / 30.0f);
+            SkyBox.courseChangeFactor += counter.dt * (1 / 30.0f);
             if (SkyBox.courseChangeFactor > 1.0f) SkyBox.courseChangeFactor = 1.0f;
 
             // Lava starts at no less than 30% and rises 0.02 per second up to 70%, which takes 20
             // s.
             if (lava.wantedLavaFraction < 0.3f) lava.wantedLavaFraction = 0.3f;
 
-            lava.wantedLavaFraction += 0.02f * (float)counter.dt;
+            lava.wantedLavaFraction += 0.02f * counter.dt;
             if (lava.wantedLavaFraction > 0.7f) lava.wantedLavaFraction = 0.7f;
         }
         else if (introType == IntroType.CutScenePart4) {
-            camera.pos += camera.look * (float)counter.dt * 90.0f;
+            camera.pos += camera.look * counter.dt * 90.0f;
             camera.AdjustForGroundCoaster(distGroundMap, coaster, counter);
             camera.BuildView();
 
             // Ash thins toward 3, the lowest floor of the cutscenes.
-            currentArea.volcanoAshAmount -= (float)counter.dt * 0.020f; if (currentArea.volcanoAshAmount < 3) currentArea.volcanoAshAmount = 3;
+            currentArea.volcanoAshAmount -= counter.dt * 0.020f; if (currentArea.volcanoAshAmount < 3) currentArea.volcanoAshAmount = 3;
 
-            SkyBox.courseChangeFactor += (float)counter.dt * (1 / 30.0f);
+            SkyBox.courseChangeFactor += counter.dt * (1 / 30.0f);
             if (SkyBox.courseChangeFactor > 1.0f) SkyBox.courseChangeFactor = 1.0f;
 
             // Lava rises at 0.05 per second until it covers everything at 1.0.
-            lava.wantedLavaFraction += 0.05f * (float)counter.dt;
+            lava.wantedLavaFraction += 0.05f * counter.dt;
             if (lava.wantedLavaFraction > 1.0f) lava.wantedLavaFraction = 1.0f;
         }
 

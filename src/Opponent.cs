@@ -168,10 +168,10 @@ namespace RollinCoaster
             {
                 // Write a special number that identifies this as being the correct 
                 // save version.
-                w.Write((Int32)9002);
+                w.Write(9002);
 
                 // Write the number of opponents
-                w.Write((Int32)opponents.Length);
+                w.Write(opponents.Length);
 
                 for (int i = 0; i < opponents.Length; i++)
                 {

@@ -427,7 +427,7 @@ namespace RollinCoaster
                 }
 
                 //Controll Left/Right
-                joyStickDelimiter = FMath.Sq((float)(joystick.leftX) * 0.01f) * Math.Sign((float)(joystick.leftX)) * 0.5f;
+                joyStickDelimiter = FMath.Sq(joystick.leftX * 0.01f) * Math.Sign(joystick.leftX) * 0.5f;
                 counter.AddMoreStats("controllerRotSpeedAdjustedJoystick: " + controllerRotationSpeedAdjustedJoystick.ToString("N2"));
 
                 // In slow motion the turn uses real frame time times 0.8. This keeps steering

@@ -163,7 +163,7 @@ namespace RollinCoaster
 			// Only 0–39 (4%) upgrades to energy +50. All other draws give energy +5.
 			int random = rand.Next(1000);
 			
-			if( (int)(0) <= random & random < 40)
+			if( 0 <= random & random < 40)
 			{
 				name = "*";
 				type = MainType.Energy;
@@ -212,7 +212,7 @@ namespace RollinCoaster
 			
 			// Out of rand.Next(1000): 0–39 gives energy +50 (4%), 100–199 gives +1 s (10%),
 			// 300–350 gives +5 s (51 values, 5.1%). Every other value keeps the default energy +5.
-			if( (int)(0) <= randomNumber & randomNumber < 40)
+			if( 0 <= randomNumber & randomNumber < 40)
 			{
 				name = "*";
 				type = MainType.Energy;

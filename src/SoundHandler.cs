@@ -310,7 +310,7 @@ namespace RollinCoaster
             int currVol = buffers[sound, soundCounters[sound]].Volume;
             // Same curve as FadeDown and FadeUp. Example: toVolume 100 with volumeSFX 50 gives
             // exponent 2, so the target is -100.
-            int newVol = (int)(-FMath.Pow(10f, (100f - (float)toVolume * (GameSetup.volumeSFX * 0.01f)) / 25f));
+            int newVol = (int)(-FMath.Pow(10f, (100f - toVolume * (GameSetup.volumeSFX * 0.01f)) / 25f));
             float fade = 10000f * dt;
             int dist;
             // Only 40 percent of the remaining gap is taken per call, rounded up, so the volume

@@ -263,7 +263,7 @@ namespace RollinCoaster
 			{
 				// For lineLength 20 this draws from 14 to 25, because Random.Next excludes its
 				// upper bound.
-				numInLine = rand.Next((int)((float)lineLength*0.7f),(int)((float)lineLength*1.3f));
+				numInLine = rand.Next((int)(lineLength*0.7f),(int)(lineLength*1.3f));
 				lineDir = CalcSparkVariationAdd(variation, rand);
 				//determine color
 				float rnd = (float)rand.NextDouble();
