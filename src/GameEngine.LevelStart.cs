@@ -198,9 +198,7 @@ namespace RollinCoaster
 				groundMap.CreateVertexBuffer(this.device,new Direct3D.VertexDeclaration(this.device,UserVertexFormats.PNTvertex.elements));
 				groundMap.FillVertexBuffer();
 
-				string[] tmp = GameSetup.groundMapTextures1;
-
-				groundMap.LoadTextures(this.device,tmp);
+				groundMap.LoadTextures(this.device,GameSetup.groundMapTextures1);
 	
 				// Track 70640 in level mode alone gets the eruption ground shader; every other
 				// track uses the normal one.
@@ -232,8 +230,7 @@ namespace RollinCoaster
 				distGroundMap.GenerateSubGrid(4,GameSetup.worldSubGridSize/2,GameSetup.worldSubGridSize/2);;
 				distGroundMap.CreateVertexBuffer(this.device,new Direct3D.VertexDeclaration(this.device,UserVertexFormats.PNTvertex.elements));
 				distGroundMap.FillVertexBufferDistantMap(currentTrack,true);
-				string[] tmp = GameSetup.groundMapTextures1;
-				distGroundMap.LoadTextures(this.device,tmp);
+				distGroundMap.LoadTextures(this.device,GameSetup.groundMapTextures1);
 				distGroundMap.textureTileScale *= GameSetup.worldMapSizeFactor ;
 			
 				if (currentEvent.GetTrack().indexNum == 70640 & isLevelMode) distGroundMap.subGrid.effect = CommonTasks.CreateEffect(this.device,"grounderupttech.fx");
