@@ -144,7 +144,7 @@ namespace RollinCoaster
 			if (GameSetup.numCrowdElementals >= 30) { f = 0.6f; g = 0.95f; }
 			if (GameSetup.numCrowdElementals >= 40) { f = 0.5f; g = 0.95f; }
 
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < numElements; i++)
 			{
 				colorLead [i].Alpha *= f;
 				colorTrail[i].Alpha *= g;

@@ -82,7 +82,7 @@ namespace RollinCoaster
 			moreLogos = new Logo[maxLogoNum];
 			isAddLogo = new bool[maxLogoNum];
 			int j = 0; // idx
-			for (int i=0; i<6; i++) 
+			for (int i=0; i<maxLogoNum; i++) 
 			{
 				moreLogos[j]	= new Logo(0, 0, 1.0f, 1.0f, "misc/splash"+(i+1).ToString()+".jpg");
 				// Splash pictures are shrunk by the same factors as the background so they keep
