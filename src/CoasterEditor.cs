@@ -1843,37 +1843,25 @@ namespace RollinCoaster
                 }
             }
 
-            newRailingsT[coaster.nSegments - 2, 0] = new Coaster.CoasterRailing(coaster.segments[coaster.nSegments - 2], 0);
             // The new railings reuse the previous row's texture and effect objects when that row
             // has a railing; otherwise they load their own.
-            if (newRailingsT[coaster.nSegments - 3, 0] != null)
+            for (int n = 0; n < 2; n++)
             {
-                newRailingsT[coaster.nSegments - 2, 0].texture = newRailingsT[coaster.nSegments - 3, 0].texture;
-                newRailingsT[coaster.nSegments - 2, 0].textureFilename = newRailingsT[coaster.nSegments - 3, 0].textureFilename;
-                newRailingsT[coaster.nSegments - 2, 0].effect = newRailingsT[coaster.nSegments - 3, 0].effect;
-                newRailingsT[coaster.nSegments - 2, 0].effectFilename = newRailingsT[coaster.nSegments - 3, 0].effectFilename;
+                newRailingsT[coaster.nSegments - 2, n] = new Coaster.CoasterRailing(coaster.segments[coaster.nSegments - 2], n);
+                if (newRailingsT[coaster.nSegments - 3, n] != null)
+                {
+                    newRailingsT[coaster.nSegments - 2, n].texture = newRailingsT[coaster.nSegments - 3, n].texture;
+                    newRailingsT[coaster.nSegments - 2, n].textureFilename = newRailingsT[coaster.nSegments - 3, n].textureFilename;
+                    newRailingsT[coaster.nSegments - 2, n].effect = newRailingsT[coaster.nSegments - 3, n].effect;
+                    newRailingsT[coaster.nSegments - 2, n].effectFilename = newRailingsT[coaster.nSegments - 3, n].effectFilename;
+                }
+                else
+                {
+                    newRailingsT[coaster.nSegments - 2, n].LoadTexture(dev);
+                    newRailingsT[coaster.nSegments - 2, n].CreateEffect(dev);
+                }
+                newRailingsT[coaster.nSegments - 2, n].CreateVertexBuffer(dev);
             }
-            else
-            {
-                newRailingsT[coaster.nSegments - 2, 0].LoadTexture(dev);
-                newRailingsT[coaster.nSegments - 2, 0].CreateEffect(dev);
-            }
-            newRailingsT[coaster.nSegments - 2, 0].CreateVertexBuffer(dev);
-
-            newRailingsT[coaster.nSegments - 2, 1] = new Coaster.CoasterRailing(coaster.segments[coaster.nSegments - 2], 1);
-            if (newRailingsT[coaster.nSegments - 3, 1] != null)
-            {
-                newRailingsT[coaster.nSegments - 2, 1].texture = newRailingsT[coaster.nSegments - 3, 1].texture;
-                newRailingsT[coaster.nSegments - 2, 1].textureFilename = newRailingsT[coaster.nSegments - 3, 1].textureFilename;
-                newRailingsT[coaster.nSegments - 2, 1].effect = newRailingsT[coaster.nSegments - 3, 1].effect;
-                newRailingsT[coaster.nSegments - 2, 1].effectFilename = newRailingsT[coaster.nSegments - 3, 1].effectFilename;
-            }
-            else
-            {
-                newRailingsT[coaster.nSegments - 2, 1].LoadTexture(dev);
-                newRailingsT[coaster.nSegments - 2, 1].CreateEffect(dev);
-            }
-            newRailingsT[coaster.nSegments - 2, 1].CreateVertexBuffer(dev);
 
             coaster.railingsT = newRailingsT;
             coaster.CreateVertexBuffers(dev);
