@@ -368,7 +368,9 @@ namespace RollinCoaster
                 for (int i = 0; i < GameSetup.numOtherBalls; i++)
                 {
                     // The balls created at first start are replaced here, so each menu start
-                    // rebuilds their graphics.
+                    // rebuilds their graphics and frees those of the balls it replaces.
+                    xBalls[i].DisposeVertexBuffer();
+                    if (xBalls[i].effect != null) xBalls[i].effect.Dispose();
                     xBalls[i] = new OtherBall(rand, i);
                     xBalls[i].SetElement((RollinBall.ElementTypes)ele);
                     // Elements cycle through the first four enum values, so with 8 opponents each

@@ -298,6 +298,8 @@ namespace RollinCoaster
 				// same range, so the array must hold at least that many.
 				for (int i=0;i<GameSetup.numOtherBalls;i++)
 				{
+					xBalls[i].DisposeVertexBuffer();
+					if (xBalls[i].effect!=null) xBalls[i].effect.Dispose();
 					xBalls[i] = new OtherBall(rand,i);
 					xBalls[i].LoadGraphicsData();
 					xBalls[i].CreateVertexBuffer(this.device);

@@ -141,7 +141,9 @@ namespace RollinCoaster
 				// and start again.
 				if (baseLogoCounter >= filename.Length) baseLogoCounter = 0;
 
-			// Base
+			// Base; the replaced picture's buffers, effects and texture are freed first.
+				baseLogo.DisposeVertexBuffer();
+				baseLogo.Dispose();
 				baseLogo = new Logo(0, 0, 1.0f, 1.0f, filename[baseLogoCounter]);
 				baseLogoCounter ++;
 

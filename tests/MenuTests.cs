@@ -165,6 +165,7 @@ namespace RollinCoaster.Tests
             p.unlockedCourses = courses.Select(c => c.name).ToArray();
             p.unlockedEvents = courses.SelectMany(c => c.events).Select(e => e.name).ToArray();
             for (int i = 0; i < p.isHasShowCutScene.Length; i++) p.isHasShowCutScene[i] = true;
+            p.numTimesPlayedTotal = 5;                   // past the scene after the first race
             Assert.True(p.SaveToFile());
         }
 
@@ -381,6 +382,38 @@ namespace RollinCoaster.Tests
                     GameMenu.BackMenu(null);
                 });
                 Assert.Equal(M.InGame, GameMenu.bringUpMenu);
+            }
+        }
+
+        [Fact]
+        public void PauseMenuReturnsToEventsAndFreesTheRaceBalls()
+        {
+            using (var g = new GameRun("windowed"))
+            {
+                RaceArea[] courses;
+                Veteran(g, "ida", out courses);
+                g.Start();
+                g.Choose(0); g.WaitMenu(M.Main);
+                int buffers = CommonTasks.NumberOfVBs();
+                g.Choose(0); g.WaitMenu(M.CourseSelect);
+                g.Choose(0); g.WaitMenu(M.EventSelect);
+                g.Choose(0); g.WaitMenu(M.Alignment);
+                g.Tap(Keys.Return);
+                GameRun.Until(() => !GameSetup.isMenuMode, 60, "race");
+                var counter = (Counter)typeof(GameEngine).GetField("counter", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g.Form);
+                // Return skips the start info; Escape pauses once the countdown is over.
+                for (int i = 0; i < 80 && GameMenu.currentMenu != M.InGame; i++)
+                {
+                    if (counter.isStartInfo) g.Tap(Keys.Return);
+                    else if (!counter.isStartCountdown) g.Tap(Keys.Escape);
+                    g.Frames(20);
+                }
+                g.WaitMenu(M.InGame);
+                g.Choose(4);                             // "Return to menu"
+                g.WaitMenu(M.EventSelect);
+                // The menu and the race each rebuilt the opponents, and the loading screen its
+                // picture; what they replaced is freed.
+                Assert.Equal(buffers, CommonTasks.NumberOfVBs());
             }
         }
 
