@@ -2312,7 +2312,7 @@ namespace RollinCoaster
                     }
 
                     unlockedCounter += counter.dt;
-                    if (unlockedCounter > unlockTime)
+                    if (unlockedCounter > unlockTime && entryIndex >= 0)
                     {
                         RaceArea[] newCourses = new RaceArea[newlyUnlockedCourses.Length - 1];
                         for (int n = 1; n < newlyUnlockedCourses.Length; n++)
