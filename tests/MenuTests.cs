@@ -31,6 +31,7 @@ namespace RollinCoaster.Tests
         Counter counter;
 
         public string PlayerDir { get { return Path.Combine(DataDir, "data"); } }
+        public Counter Counter { get { return counter; } }
 
         public GameRun(params string[] args)
         {
@@ -400,12 +401,11 @@ namespace RollinCoaster.Tests
                 g.Choose(0); g.WaitMenu(M.Alignment);
                 g.Tap(Keys.Return);
                 GameRun.Until(() => !GameSetup.isMenuMode, 60, "race");
-                var counter = (Counter)typeof(GameEngine).GetField("counter", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g.Form);
                 // Return skips the start info; Escape pauses once the countdown is over.
                 for (int i = 0; i < 80 && GameMenu.currentMenu != M.InGame; i++)
                 {
-                    if (counter.isStartInfo) g.Tap(Keys.Return);
-                    else if (!counter.isStartCountdown) g.Tap(Keys.Escape);
+                    if (g.Counter.isStartInfo) g.Tap(Keys.Return);
+                    else if (!g.Counter.isStartCountdown) g.Tap(Keys.Escape);
                     g.Frames(20);
                 }
                 g.WaitMenu(M.InGame);
